@@ -1,0 +1,138 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Data.Core;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Dalsavan.Desktop.Controls;
+using Dalsavan.Desktop.Localization;
+using CompiledAvaloniaXaml;
+
+namespace Dalsavan.Desktop.Views.Library;
+
+public partial class LibraryPageView : UserControl
+{
+    private partial class XamlClosure_6
+    {
+        public static object Build_11(IServiceProvider? e)
+        {
+            var card = new Border
+            {
+                Background = new ImmutableSolidColorBrush(4279507753u),
+                BorderBrush = new ImmutableSolidColorBrush(4280955718u),
+                BorderThickness = new Thickness(1.0),
+                CornerRadius = new CornerRadius(14.0),
+                Padding = new Thickness(14.0),
+                Margin = new Thickness(6.0)
+            };
+            // The whole card hides from its own bound flag, separate from the one shared by the
+            // text and button.
+            BindPath(card, Visual.IsVisibleProperty, XamlIlHelpers.dyh());
+
+            var stack = new StackPanel { Spacing = 9.0 };
+            card.Child = stack;
+
+            var heading = new TextBlock
+            {
+                FontSize = 10.0,
+                FontWeight = FontWeight.Bold,
+                LetterSpacing = 1.0,
+                Foreground = new ImmutableSolidColorBrush(4288384255u),
+                TextWrapping = TextWrapping.Wrap
+            };
+            BindPath(heading, TextBlock.TextProperty, XamlIlHelpers.dyk());
+            BindPath(heading, Visual.IsVisibleProperty, XamlIlHelpers.dyn());
+            stack.Children.Add(heading);
+
+            var cover = new AspectRatioBorder
+            {
+                Width = 240.0,
+                AspectRatio = 0.6667,
+                CornerRadius = new CornerRadius(10.0),
+                ClipToBounds = true,
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            stack.Children.Add(cover);
+
+            var coverGrid = new Grid();
+            cover.Child = coverGrid;
+
+            var coverBackground = new Border();
+            BindPath(coverBackground, Border.BackgroundProperty, XamlIlHelpers.dyq());
+            coverGrid.Children.Add(coverBackground);
+
+            var initial = new TextBlock
+            {
+                FontSize = 38.0,
+                FontWeight = FontWeight.Black,
+                Foreground = new ImmutableSolidColorBrush(1157627903u),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            BindPath(initial, TextBlock.TextProperty, XamlIlHelpers.dyt());
+            coverGrid.Children.Add(initial);
+
+            // Added after the initial so it draws over it in the same grid cell; the initial stays
+            // visible only where the image leaves the cover uncovered.
+            var image = new RemoteImage
+            {
+                DecodeWidth = 480,
+                Stretch = Stretch.UniformToFill
+            };
+            BindPath(image, RemoteImage.UrlProperty, XamlIlHelpers.dyw());
+            coverGrid.Children.Add(image);
+
+            var title = new TextBlock
+            {
+                FontSize = 15.0,
+                FontWeight = FontWeight.SemiBold,
+                MaxLines = 2,
+                TextWrapping = TextWrapping.Wrap,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            BindPath(title, TextBlock.TextProperty, XamlIlHelpers.dyz());
+            // Title, heading and button share one visibility path, so they show and hide together.
+            BindPath(title, Visual.IsVisibleProperty, XamlIlHelpers.dyn());
+            stack.Children.Add(title);
+
+            var openButton = new Button
+            {
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Center
+            };
+            openButton.Classes.Add("secondary");
+            // The translation may come back as a binding, so the button text follows later
+            // language changes; any other value is set once as fixed content.
+            object content = new TrExtension("Library.SuggestionOpen").ProvideValue(e);
+            if (content is IBinding contentBinding)
+            {
+                openButton.Bind(ContentControl.ContentProperty, contentBinding);
+            }
+            else
+            {
+                openButton.Content = content;
+            }
+            BindPath(openButton, Button.CommandProperty, XamlIlHelpers.dzc());
+            BindPath(openButton, Visual.IsVisibleProperty, XamlIlHelpers.dyn());
+            stack.Children.Add(openButton);
+
+            return card;
+        }
+
+        /// <summary>
+        /// Builds a one-step compiled binding that reads the property through change notification,
+        /// so the target updates whenever the source raises it.
+        /// </summary>
+        private static void BindPath(AvaloniaObject target, AvaloniaProperty property, IPropertyInfo source)
+        {
+            var path = new CompiledBindingPathBuilder()
+                .Property(source, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Build();
+            target.Bind(property, new CompiledBindingExtension(path));
+        }
+    }
+}

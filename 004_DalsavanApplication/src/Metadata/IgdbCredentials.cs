@@ -1,0 +1,4 @@
+namespace Dalsavan.Application.Metadata;
+
+/// <summary>IGDB client credentials.</summary>
+public sealed record IgdbCredentials(string ClientId, string ClientSecret);
