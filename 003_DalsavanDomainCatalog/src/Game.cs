@@ -1,4 +1,3 @@
-using Dalsavan.Domain.Pricing;
 
 namespace Dalsavan.Domain.Catalog;
 

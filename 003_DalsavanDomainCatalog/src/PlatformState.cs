@@ -38,4 +38,9 @@ public sealed record RelatedGameInfo(
     /// 2019-03-01 gives 2019.
     /// </summary>
     public int? ReleaseYear => ReleaseDate?.Year;
+
+    /// <summary>
+    /// Derived from GameType: runtime, tool or addon, the order related content is shown in.
+    /// </summary>
+    public ContentCategory ContentCategory => ContentCategoryExtensions.FromGameType(GameType);
 }

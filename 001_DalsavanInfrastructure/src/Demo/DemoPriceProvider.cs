@@ -41,8 +41,7 @@ internal sealed class DemoPriceProvider : IPriceProvider
                         OriginalPrice: offer.OriginalPrice,
                         Currency: "BRL",
                         Url: StoreSearchUrl(offer.StoreId, demo.Metadata.Title),
-                        ExpiresAt: offer.DaysLeft > 0 ? now.AddDays(offer.DaysLeft) : null,
-                        IsAvailable: true)));
+                        EndsAt: offer.DaysLeft > 0 ? now.AddDays(offer.DaysLeft) : null)));
             }
         }
 

@@ -18,3 +18,8 @@ public sealed record BackendDevice(Guid Id, string Name, DateTimeOffset CreatedA
 /// integer count of cents, so 19.99 is stored as 1999.
 /// </summary>
 public sealed record BackendWishlistItem(string GameKey, string Title, string? StoreId, int? SteamAppId, int? TargetPriceCents, string? Currency, bool IsIgnored, string? CoverUrl);
+
+/// <summary>
+/// An outside account linked to the backend account; Provider is e.g. "steam" or "google".
+/// </summary>
+public sealed record BackendIdentity(string Provider, string ExternalId, string? DisplayName);

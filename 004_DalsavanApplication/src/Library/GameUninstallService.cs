@@ -28,7 +28,7 @@ public sealed class GameUninstallService(IGameProviderRegistry providerRegistry)
             ownership.ProviderGameId,
             game.Title,
             game.Metadata.ReleaseYear,
-            IsInstalled: true,
+            Installed: true,
             ownership.InstallPath,
             ownership.Playtime,
             ownership.LastPlayed,
@@ -52,7 +52,7 @@ public sealed class GameUninstallService(IGameProviderRegistry providerRegistry)
         }
         catch (Exception exception)
         {
-            return new ProviderActionResult(false, "Não foi possível desinstalar o jogo.", Detail: exception.Message);
+            return new ProviderActionResult(false, "Não foi possível desinstalar o jogo.", Error: exception.Message);
         }
     }
 }

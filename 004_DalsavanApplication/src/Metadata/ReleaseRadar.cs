@@ -19,3 +19,18 @@ public sealed record ReleaseFilterSettings(bool Enabled = true, int MinHypes = 5
     /// </summary>
     public static ReleaseFilterSettings Default { get; } = new();
 }
+
+/// <summary>
+/// One catalog search result; ReleaseDate may be null when unknown.
+/// </summary>
+public sealed record CatalogGameSummary(int IgdbId, string Title, DateOnly? ReleaseDate, string? CoverUrl, IReadOnlyList<string> Platforms);
+
+/// <summary>
+/// A game's description in Language, taken from Source (e.g. "Steam"); Text is null when none was found.
+/// </summary>
+public sealed record LocalizedDescription(string? Text, string? Language, string? Source);
+
+/// <summary>
+/// Screenshot URLs and trailers of a game's Steam app.
+/// </summary>
+public sealed record SteamMedia(IReadOnlyList<string> Screenshots, IReadOnlyList<Domain.Catalog.GameVideoInfo> Videos);
