@@ -139,6 +139,8 @@ public sealed class DownloadCenter
                 record.BasePath,
                 string.Equals(record.ProviderId, "epic", StringComparison.OrdinalIgnoreCase),
                 record.Status);
+            // The saved progress is shown until the resumed install reports its own.
+            item.Update(string.Empty, record.Progress);
             // Every restored item starts paused, even one saved as active, because no task
             // survives a restart.
             item.Paused(string.IsNullOrWhiteSpace(record.Status)
