@@ -42,9 +42,18 @@ public sealed class WishlistMonitorService
             }
 
             var l = LocalizationService.Instance;
-            await _notifications.ShowAsync(
-                l.Get("Wishlist.AlertTitle"),
-                l.Format("Wishlist.AlertMessage", item.Title, DisplayFormat.Money(offer.Price, offer.Currency), offer.StoreName ?? ProviderVisuals.FriendlyName(offer.StoreId)));
+            // A notice that could not be shown is not recorded, so the next refresh tries again.
+            try
+            {
+                await _notifications.ShowAsync(
+                    l.Get("Wishlist.AlertTitle"),
+                    l.Format("Wishlist.AlertMessage", item.Title, DisplayFormat.Money(offer.Price, offer.Currency), offer.StoreName ?? ProviderVisuals.FriendlyName(offer.StoreId)));
+            }
+            catch
+            {
+                continue;
+            }
+
             var saved = Copy(item, target, item.TargetCurrency, offer.Price, target, DateTimeOffset.UtcNow);
             await _repository.AddAsync(saved, cancellationToken);
             notified.Add(saved);
