@@ -1,7 +1,16 @@
+using Dalsavan.Application.Accounts;
 using Dalsavan.Application.Affiliates;
 using Dalsavan.Application.Backend;
 using Dalsavan.Application.Featured;
+using Dalsavan.Application.Library;
+using Dalsavan.Application.Providers;
 using Dalsavan.Infrastructure.Backend;
+using Dalsavan.Infrastructure.Library;
+using Dalsavan.Infrastructure.Processes;
+using Dalsavan.Infrastructure.Providers;
+using Dalsavan.Infrastructure.Providers.Amazon;
+using Dalsavan.Infrastructure.Providers.Epic;
+using Dalsavan.Infrastructure.Providers.Local;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavan.Infrastructure;
@@ -19,6 +28,22 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IAffiliateService, BackendAffiliateService>();
 
         // Library and providers
+        services.AddSingleton<IProcessRunner, ProcessRunner>();
+        services.AddSingleton<ILocalGameLibrary, LocalGameLibrary>();
+        services.AddSingleton<ILibraryCache, JsonLibraryCache>();
+        services.AddSingleton<NileLocator>();
+        services.AddSingleton<EpicProvider>();
+        services.AddSingleton<AmazonProvider>();
+        services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<EpicProvider>());
+        services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<AmazonProvider>());
+        services.AddSingleton<IGameProvider, LocalGameProvider>();
+        services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<EpicProvider>());
+        services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<AmazonProvider>());
+        services.AddSingleton<IGameProviderRegistry, GameProviderRegistry>();
+        services.AddSingleton<LibraryService>();
+        services.AddSingleton<GameInstallService>();
+        services.AddSingleton<GameLaunchService>();
+        services.AddSingleton<GameUninstallService>();
 
         // Metadata, prices and wishlist
 

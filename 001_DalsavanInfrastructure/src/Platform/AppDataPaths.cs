@@ -25,6 +25,8 @@ public static class AppDataPaths
     public static string BackendDeviceToken => Path.Combine(Root, "backend-device.token");
     public static string FeaturedCache => Path.Combine(CacheRoot, "featured.json");
     public static string UiSettings => Path.Combine(Root, "ui-settings.json");
+    public static string LocalGames => Path.Combine(Root, "local-games.json");
+    public static string LibraryCache => Path.Combine(CacheRoot, "library.json");
     public static string Downloads => Path.Combine(Root, "downloads.json");
     public static string TrayNotificationShown => Path.Combine(Root, "tray-notification-shown");
     public static string NileExecutable => ToolExecutable("nile");
