@@ -58,6 +58,6 @@ internal static class AffiliateLinkBuilder
         kept.Add($"{Uri.EscapeDataString(program.ParameterName)}={Uri.EscapeDataString(program.ParameterValue)}");
 
         var builder = new UriBuilder(uri) { Query = string.Join("&", kept) };
-        return builder.Uri.ToString();
+        return builder.Uri.AbsoluteUri;
     }
 }
