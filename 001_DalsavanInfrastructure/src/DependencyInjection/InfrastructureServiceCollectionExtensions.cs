@@ -17,6 +17,8 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IBackendTokenStore, BackendTokenStore>();
         services.AddSingleton<IFeaturedService, BackendFeaturedService>();
         services.AddSingleton<IAffiliateService, BackendAffiliateService>();
+        services.AddSingleton<IBackendAccountService, BackendAccountService>();
+        services.AddSingleton<IBackendConnectionService, BackendConnectionService>();
 
         // Library and providers
 
