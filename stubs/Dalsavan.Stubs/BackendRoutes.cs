@@ -307,7 +307,7 @@ internal static class BackendRoutes
                     Save();
                     var redirect = (string?)link["redirectUri"];
                     return string.IsNullOrWhiteSpace(redirect)
-                        ? Results.Content($"<html><body>Conta {provider} vinculada ao Dalsavan.</body></html>", "text/html")
+                        ? Results.Content($"<html><body>Conta {char.ToUpperInvariant(provider[0])}{provider[1..]} vinculada ao Dalsavan.</body></html>", "text/html")
                         : Results.Redirect(redirect);
                 }
             });
