@@ -1,7 +1,15 @@
 using Dalsavan.Application.Affiliates;
 using Dalsavan.Application.Backend;
 using Dalsavan.Application.Featured;
+using Dalsavan.Application.Metadata;
+using Dalsavan.Application.Pricing;
+using Dalsavan.Application.Steam;
+using Dalsavan.Application.Wishlist;
 using Dalsavan.Infrastructure.Backend;
+using Dalsavan.Infrastructure.Demo;
+using Dalsavan.Infrastructure.Metadata;
+using Dalsavan.Infrastructure.Pricing;
+using Dalsavan.Infrastructure.Wishlist;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavan.Infrastructure;
@@ -21,6 +29,21 @@ public static class InfrastructureServiceCollectionExtensions
         // Library and providers
 
         // Metadata, prices and wishlist
+        services.AddSingleton<IIgdbMetadataService, BackendIgdbMetadataService>();
+        services.AddSingleton<IHltbMetadataService, HltbMetadataService>();
+        services.AddSingleton<SteamStoreClient>();
+        services.AddSingleton<ISteamStoreMetadataService>(provider => provider.GetRequiredService<SteamStoreClient>());
+        services.AddSingleton<ISteamMediaService>(provider => provider.GetRequiredService<SteamStoreClient>());
+        services.AddSingleton<ILocalizedDescriptionService>(provider => provider.GetRequiredService<SteamStoreClient>());
+        services.AddSingleton<IRegionSettingsStore, RegionSettingsStore>();
+        services.AddSingleton<BackendPriceService>();
+        services.AddSingleton<IGamePriceService>(provider => provider.GetRequiredService<BackendPriceService>());
+        services.AddSingleton<IPriceHistoryService>(provider => provider.GetRequiredService<BackendPriceService>());
+        services.AddSingleton<IPriceProvider, DemoPriceProvider>();
+        services.AddSingleton<IPriceProvider, BackendPriceProvider>();
+        services.AddSingleton<IPromotionService, PromotionService>();
+        services.AddSingleton<IStoreLinkResolver, StoreLinkResolver>();
+        services.AddSingleton<IWishlistRepository, JsonWishlistRepository>();
 
         return services;
     }

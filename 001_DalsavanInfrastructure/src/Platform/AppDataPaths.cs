@@ -27,6 +27,8 @@ public static class AppDataPaths
     public static string UiSettings => Path.Combine(Root, "ui-settings.json");
     public static string Downloads => Path.Combine(Root, "downloads.json");
     public static string TrayNotificationShown => Path.Combine(Root, "tray-notification-shown");
+    public static string RegionSettings => Path.Combine(Root, "region-settings.json");
+    public static string Wishlist => Path.Combine(Root, "wishlist.json");
     public static string NileExecutable => ToolExecutable("nile");
     public static string NileVersionFile => Path.Combine(Tools, "nile", "version.txt");
     public static string LegendaryExecutable => ToolExecutable("legendary");
