@@ -14,14 +14,13 @@ public sealed class MetadataClientTests(StandIn standIn) : IClassFixture<StandIn
     private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
     [Theory]
-    [InlineData("The Witcher 3: Wild Hunt", 2015, 51.5)] // the search also finds "Blood and Wine"
+    [InlineData("The Witcher 3: Wild Hunt", 10270, 51.5)] // the search also finds "Blood and Wine", listed first
     [InlineData("Jogo Inexistente", null, null)]
-    public async Task HowLongToBeat_gives_the_times_of_the_entry_with_the_title(string title, int? year, double? mainHours)
+    public async Task HowLongToBeat_gives_the_times_of_the_entry_with_the_title(string title, int? gameId, double? mainHours)
     {
-        var times = await Get<IHltbMetadataService>().GetAsync(title, year, TestContext.Current.CancellationToken);
+        var times = await Get<IHltbMetadataService>().GetAsync(title, null, TestContext.Current.CancellationToken);
 
-        Assert.Equal(mainHours, times?.MainHours);
-        Assert.Equal(year, times?.ReleaseYear);
+        Assert.Equal((gameId, mainHours), (times?.GameId, times?.MainHours));
     }
 
     [Fact]
