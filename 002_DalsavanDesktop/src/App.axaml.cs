@@ -51,9 +51,9 @@ public class App : Avalonia.Application
             if (mainWindow is not null)
             {
                 var action = await new Dalsavan.Desktop.Views.Downloads.DownloadsExitWindow().ShowDialog<Dalsavan.Desktop.Views.Downloads.DownloadsExitAction>(mainWindow);
-                // Cancel keeps the app running; any choice other than Pause or Cancel cancels
-                // every download before exiting.
-                if (action == Dalsavan.Desktop.Views.Downloads.DownloadsExitAction.Cancel)
+                // Stay keeps the app running; Pause pauses every download and Cancel cancels
+                // them before exiting.
+                if (action == Dalsavan.Desktop.Views.Downloads.DownloadsExitAction.Stay)
                 {
                     return;
                 }

@@ -73,7 +73,7 @@ public sealed partial class FeaturedSlideViewModel : ObservableObject
             isInstalled: card.IsInstalled,
             primaryCtaLabel: L.Get("Library.ViewDetails"),
             gameIgdbId: gameIgdbId ?? card.Game.Metadata.IgdbId,
-            openCommand: card.OpenCommand);
+            openCommand: card.OpenCommand) { Genre = card.Genre };
 
     public static FeaturedSlideViewModel FromCampaign(
         FeaturedSlide slide,
@@ -116,7 +116,7 @@ public sealed partial class FeaturedSlideViewModel : ObservableObject
                 isInstalled: localGame.IsInstalled,
                 primaryCtaLabel: cta is null ? L.Get("Library.ViewDetails") : ctaLabel,
                 gameIgdbId: slide.GameIgdbId ?? localGame.Game.Metadata.IgdbId,
-                openCommand: cmd);
+                openCommand: cmd) { Genre = localGame.Genre };
         }
 
         // Without a link, an event slide gets a command that does nothing, so OpenCommand is never
@@ -166,6 +166,8 @@ public sealed partial class FeaturedSlideViewModel : ObservableObject
     public string ReleaseYearLabel { get; }
     public string MetaLabel { get; }
     public string HltbLabel { get; }
+    public string? Genre { get; private init; }
+    public bool HasGenre => IsGame && HasValue(Genre ?? string.Empty);
     /// <summary>
     /// These flags are always false for event slides, so their empty labels are never shown.
     /// </summary>

@@ -19,11 +19,6 @@ namespace Dalsavan.Desktop.Views.Library;
 
 public partial class LibraryPageView : UserControl
 {
-    public LibraryPageView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole page in code, then registers FeaturedHero in a new name scope so lookups by
     /// that name resolve.
@@ -183,10 +178,10 @@ public partial class LibraryPageView : UserControl
             {
                 Children =
                 {
-                    new Border { [!Border.BackgroundProperty] = new Binding("Featured.FallbackBrush") },
+                    new Border { [!Border.BackgroundProperty] = new Binding("Featured.HeroBrush") },
                     new RemoteImage
                     {
-                        [!RemoteImage.UrlProperty] = new Binding("Featured.HeroImageUrl"),
+                        [!RemoteImage.UrlProperty] = new Binding("Featured.HeroUrl"),
                         DecodeWidth = 1600,
                         Stretch = Stretch.UniformToFill,
                         Opacity = 0.58,
@@ -298,8 +293,8 @@ public partial class LibraryPageView : UserControl
                                         {
                                             new ItemsControl
                                             {
-                                                [!ItemsControl.ItemsSourceProperty] = new Binding("Featured.StoreBadges"),
-                                                [!Visual.IsVisibleProperty] = new Binding("Featured.ShowStoreDetails"),
+                                                [!ItemsControl.ItemsSourceProperty] = new Binding("Featured.Stores"),
+                                                [!Visual.IsVisibleProperty] = new Binding("Featured.IsGame"),
                                                 ItemsPanel = new FuncTemplate<Panel?>(CreateStoreBadgesPanel),
                                                 ItemTemplate = new FuncDataTemplate<StoreBadgeViewModel>((_, _) => CreateStoreBadge()),
                                             },
@@ -308,7 +303,7 @@ public partial class LibraryPageView : UserControl
                                                 Classes = { "chip" },
                                                 Background = new ImmutableSolidColorBrush(0xB3121722),
                                                 BorderBrush = new ImmutableSolidColorBrush(0x33FFFFFF),
-                                                [!Visual.IsVisibleProperty] = new Binding("Featured.HasMetacritic"),
+                                                [!Visual.IsVisibleProperty] = new Binding("Featured.ShowMetaScore"),
                                                 Child = new StackPanel
                                                 {
                                                     Orientation = Orientation.Horizontal,
@@ -323,7 +318,7 @@ public partial class LibraryPageView : UserControl
                                                         },
                                                         new TextBlock
                                                         {
-                                                            [!TextBlock.TextProperty] = new Binding("Featured.MetacriticScore"),
+                                                            [!TextBlock.TextProperty] = new Binding("Featured.MetaLabel"),
                                                             FontSize = 10,
                                                             FontWeight = FontWeight.Bold,
                                                             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
@@ -336,10 +331,10 @@ public partial class LibraryPageView : UserControl
                                                 Classes = { "chip" },
                                                 Background = new ImmutableSolidColorBrush(0xB3121722),
                                                 BorderBrush = new ImmutableSolidColorBrush(0x33FFFFFF),
-                                                [!Visual.IsVisibleProperty] = new Binding("Featured.HasReleaseYear"),
+                                                [!Visual.IsVisibleProperty] = new Binding("Featured.ShowReleaseYear"),
                                                 Child = new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("Featured.ReleaseYear"),
+                                                    [!TextBlock.TextProperty] = new Binding("Featured.ReleaseYearLabel"),
                                                     FontSize = 10,
                                                     Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
                                                 }
@@ -348,7 +343,7 @@ public partial class LibraryPageView : UserControl
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("Featured.Description"),
+                                        [!TextBlock.TextProperty] = new Binding("Featured.Summary"),
                                         Classes = { "muted" },
                                         Foreground = new ImmutableSolidColorBrush(0xFFE0E5EF),
                                         FontSize = 12,
@@ -368,13 +363,13 @@ public partial class LibraryPageView : UserControl
                                             {
                                                 Classes = { "primary" },
                                                 [!Button.CommandProperty] = new Binding("Featured.OpenCommand"),
-                                                [!ContentControl.ContentProperty] = new Binding("Featured.PrimaryActionText"),
+                                                [!ContentControl.ContentProperty] = new Binding("Featured.PrimaryCtaLabel"),
                                             },
                                             Localized(new Button
                                             {
                                                 Classes = { "secondary" },
                                                 [!Button.CommandProperty] = new Binding("Featured.OpenCommand"),
-                                                [!Visual.IsVisibleProperty] = new Binding("Featured.ShowStoreDetails"),
+                                                [!Visual.IsVisibleProperty] = new Binding("Featured.IsGame"),
                                             }, ContentControl.ContentProperty, "Library.WhereToBuy"),
                                             new Border
                                             {
@@ -401,16 +396,16 @@ public partial class LibraryPageView : UserControl
                                 CornerRadius = new CornerRadius(14),
                                 ClipToBounds = true,
                                 VerticalAlignment = VerticalAlignment.Bottom,
-                                [!Visual.IsVisibleProperty] = new Binding("Featured.ShowStoreDetails"),
+                                [!Visual.IsVisibleProperty] = new Binding("Featured.IsGame"),
                                 BoxShadow = BoxShadows.Parse("0 16 36 0 #88000000"),
                                 Child = new Grid
                                 {
                                     Children =
                                     {
-                                        new Border { [!Border.BackgroundProperty] = new Binding("Featured.FallbackBrush") },
+                                        new Border { [!Border.BackgroundProperty] = new Binding("Featured.CoverBrush") },
                                         new TextBlock
                                         {
-                                            [!TextBlock.TextProperty] = new Binding("Featured.Initials"),
+                                            [!TextBlock.TextProperty] = new Binding("Featured.CoverInitials"),
                                             FontSize = 38,
                                             FontWeight = FontWeight.Black,
                                             Foreground = new ImmutableSolidColorBrush(0x55FFFFFF),
@@ -747,6 +742,7 @@ public partial class LibraryPageView : UserControl
 
         var nameScope = new NameScope();
         nameScope.Register("FeaturedHero", featuredHero);
+        FeaturedHero = featuredHero;
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
     }

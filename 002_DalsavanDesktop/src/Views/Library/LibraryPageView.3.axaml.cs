@@ -12,6 +12,7 @@ using Avalonia.Media.Transformation;
 using Dalsavan.Desktop.Controls;
 using Dalsavan.Desktop.Localization;
 using Dalsavan.Desktop.ViewModels.Components;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Dalsavan.Desktop.Views.Library;
 
@@ -67,7 +68,7 @@ public partial class LibraryPageView : UserControl
             // image, then the badge and footer, so a loaded cover hides the placeholder while the
             // badges stay on top.
             var placeholderBackground = new Border();
-            placeholderBackground.Bind(Border.BackgroundProperty, new Binding("PlaceholderBrush"));
+            placeholderBackground.Bind(Border.BackgroundProperty, new Binding("CoverBrush"));
             coverGrid.Children.Add(placeholderBackground);
 
             var initials = new TextBlock
@@ -78,7 +79,7 @@ public partial class LibraryPageView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+            initials.Bind(TextBlock.TextProperty, new Binding("CoverInitials"));
             coverGrid.Children.Add(initials);
 
             var cover = new RemoteImage
@@ -141,7 +142,7 @@ public partial class LibraryPageView : UserControl
                 ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildStoreBadgePanel(services)),
                 ItemTemplate = new FuncDataTemplate<StoreBadgeViewModel>((_, _) => (Control)BuildStoreBadge(services))
             };
-            storeBadges.Bind(ItemsControl.ItemsSourceProperty, new Binding("StoreBadges"));
+            storeBadges.Bind(ItemsControl.ItemsSourceProperty, new Binding("Stores"));
             footerGrid.Children.Add(storeBadges);
 
             var score = new TextBlock

@@ -10,7 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Dalsavan.Desktop.Controls;
 using Dalsavan.Desktop.Localization;
-using CompiledAvaloniaXaml;
+using Dalsavan.Desktop.ViewModels.Library;
 
 namespace Dalsavan.Desktop.Views.Library;
 
@@ -31,7 +31,7 @@ public partial class LibraryPageView : UserControl
             };
             // The whole card hides from its own bound flag, separate from the one shared by the
             // text and button.
-            BindPath(card, Visual.IsVisibleProperty, XamlIlHelpers.dyh());
+            BindPath(card, Visual.IsVisibleProperty, nameof(GameSuggestionViewModel.IsSlotVisible));
 
             var stack = new StackPanel { Spacing = 9.0 };
             card.Child = stack;
@@ -44,8 +44,8 @@ public partial class LibraryPageView : UserControl
                 Foreground = new ImmutableSolidColorBrush(4288384255u),
                 TextWrapping = TextWrapping.Wrap
             };
-            BindPath(heading, TextBlock.TextProperty, XamlIlHelpers.dyk());
-            BindPath(heading, Visual.IsVisibleProperty, XamlIlHelpers.dyn());
+            BindPath(heading, TextBlock.TextProperty, nameof(GameSuggestionViewModel.Heading));
+            BindPath(heading, Visual.IsVisibleProperty, nameof(GameSuggestionViewModel.IsRevealed));
             stack.Children.Add(heading);
 
             var cover = new AspectRatioBorder
@@ -62,7 +62,7 @@ public partial class LibraryPageView : UserControl
             cover.Child = coverGrid;
 
             var coverBackground = new Border();
-            BindPath(coverBackground, Border.BackgroundProperty, XamlIlHelpers.dyq());
+            BindPath(coverBackground, Border.BackgroundProperty, nameof(GameSuggestionViewModel.CoverBrush));
             coverGrid.Children.Add(coverBackground);
 
             var initial = new TextBlock
@@ -73,7 +73,7 @@ public partial class LibraryPageView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            BindPath(initial, TextBlock.TextProperty, XamlIlHelpers.dyt());
+            BindPath(initial, TextBlock.TextProperty, nameof(GameSuggestionViewModel.CoverInitials));
             coverGrid.Children.Add(initial);
 
             // Added after the initial so it draws over it in the same grid cell; the initial stays
@@ -83,7 +83,7 @@ public partial class LibraryPageView : UserControl
                 DecodeWidth = 480,
                 Stretch = Stretch.UniformToFill
             };
-            BindPath(image, RemoteImage.UrlProperty, XamlIlHelpers.dyw());
+            BindPath(image, RemoteImage.UrlProperty, nameof(GameSuggestionViewModel.CoverUrl));
             coverGrid.Children.Add(image);
 
             var title = new TextBlock
@@ -94,9 +94,9 @@ public partial class LibraryPageView : UserControl
                 TextWrapping = TextWrapping.Wrap,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            BindPath(title, TextBlock.TextProperty, XamlIlHelpers.dyz());
+            BindPath(title, TextBlock.TextProperty, nameof(GameSuggestionViewModel.Title));
             // Title, heading and button share one visibility path, so they show and hide together.
-            BindPath(title, Visual.IsVisibleProperty, XamlIlHelpers.dyn());
+            BindPath(title, Visual.IsVisibleProperty, nameof(GameSuggestionViewModel.IsRevealed));
             stack.Children.Add(title);
 
             var openButton = new Button
@@ -108,7 +108,7 @@ public partial class LibraryPageView : UserControl
             // The translation may come back as a binding, so the button text follows later
             // language changes; any other value is set once as fixed content.
             object content = new TrExtension("Library.SuggestionOpen").ProvideValue(e);
-            if (content is IBinding contentBinding)
+            if (content is BindingBase contentBinding)
             {
                 openButton.Bind(ContentControl.ContentProperty, contentBinding);
             }
@@ -116,23 +116,20 @@ public partial class LibraryPageView : UserControl
             {
                 openButton.Content = content;
             }
-            BindPath(openButton, Button.CommandProperty, XamlIlHelpers.dzc());
-            BindPath(openButton, Visual.IsVisibleProperty, XamlIlHelpers.dyn());
+            BindPath(openButton, Button.CommandProperty, nameof(GameSuggestionViewModel.OpenCommand));
+            BindPath(openButton, Visual.IsVisibleProperty, nameof(GameSuggestionViewModel.IsRevealed));
             stack.Children.Add(openButton);
 
             return card;
         }
 
         /// <summary>
-        /// Builds a one-step compiled binding that reads the property through change notification,
-        /// so the target updates whenever the source raises it.
+        /// Binds one property of the suggestion slot by name; the binding follows change
+        /// notification, so the target updates whenever the source raises it.
         /// </summary>
-        private static void BindPath(AvaloniaObject target, AvaloniaProperty property, IPropertyInfo source)
+        private static void BindPath(AvaloniaObject target, AvaloniaProperty property, string path)
         {
-            var path = new CompiledBindingPathBuilder()
-                .Property(source, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                .Build();
-            target.Bind(property, new CompiledBindingExtension(path));
+            target.Bind(property, new Binding(path));
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Dalsavan.Desktop.Views.Library
 
                 var label = new TextBlock();
                 badge.Child = label;
-                label.Bind(TextBlock.TextProperty, new Binding("ModeLabel"));
+                label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
                 label.FontSize = 9;
                 label.Foreground = new ImmutableSolidColorBrush(4294046712U);
                 return badge;
@@ -78,10 +78,10 @@ namespace Dalsavan.Desktop.Views.Library
             public static object Build_7(IServiceProvider e)
             {
                 var checkBox = new CheckBox();
-                checkBox.Bind(ContentControl.ContentProperty, new Binding("OpeningInControlText"));
+                checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
                 // With the default binding mode, CheckBox.IsChecked is two-way, so toggling writes
                 // back to OpeningInControl.
-                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("OpeningInControl"));
+                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
                 checkBox.FontSize = 10;
                 return checkBox;
             }
