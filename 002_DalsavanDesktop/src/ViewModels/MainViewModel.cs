@@ -34,6 +34,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private readonly IServiceProvider _services;
     private readonly ILibraryCache _libraryCache;
+    private readonly LibraryService _libraryService;
     private readonly IBackendConnectionService _connection;
     private readonly IBackendAccountService _backendAccount;
     private readonly DownloadCenter _downloads;
@@ -45,12 +46,14 @@ public sealed partial class MainViewModel : ViewModelBase
     public MainViewModel(
         IServiceProvider services,
         ILibraryCache libraryCache,
+        LibraryService libraryService,
         IBackendConnectionService connection,
         IBackendAccountService backendAccount,
         DownloadCenter downloads)
     {
         _services = services;
         _libraryCache = libraryCache;
+        _libraryService = libraryService;
         _connection = connection;
         _backendAccount = backendAccount;
         _downloads = downloads;
@@ -291,7 +294,7 @@ public sealed partial class MainViewModel : ViewModelBase
         });
         try
         {
-            SetSnapshot(await LoadLibraryAsync(progress));
+            SetSnapshot(await _libraryService.RefreshAsync(progress));
             IsLoading = false;
             await ReloadCurrentPageAsync();
         }
@@ -314,8 +317,6 @@ public sealed partial class MainViewModel : ViewModelBase
             IsLoading = false;
         }
     }
-
-    private Task<LibrarySnapshot> LoadLibraryAsync(IProgress<LibraryLoadProgress> progress) => throw new NotImplementedException();
 
     private void SetSnapshot(LibrarySnapshot snapshot)
     {

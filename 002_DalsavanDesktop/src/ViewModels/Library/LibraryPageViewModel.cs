@@ -124,9 +124,9 @@ public sealed partial class LibraryPageViewModel : ViewModelBase, IPageViewModel
         LastSyncText = L.Format("Library.LastSync", snapshot.SyncedAt.ToLocalTime().ToString("g", L.Culture));
         // Games added by hand need no account, so only store accounts count for the hint.
         ShowConnectAccountsHint = !snapshot.Providers.Any(provider => provider.Id != "local" && !provider.IsDemo && provider.IsAccountLinked);
-        var failed = snapshot.Providers.Where(provider => provider.IsAccountLinked && !string.IsNullOrWhiteSpace(provider.Detail) && !snapshot.Games.Any(game => game.Ownerships.Any(o => o.ProviderId == provider.Id))).ToList();
-        HasWarning = failed.Count > 0;
-        WarningMessage = string.Join(Environment.NewLine, failed.Select(provider => $"{provider.Name}: {provider.Detail}"));
+        // The stores whose library could not be read this time.
+        HasWarning = snapshot.Warnings is { Count: > 0 };
+        WarningMessage = string.Join(Environment.NewLine, snapshot.Warnings ?? []);
         BuildStoreOptions(snapshot);
         ApplyFilter(resetPaging: true);
         await LoadFeaturedAsync();
