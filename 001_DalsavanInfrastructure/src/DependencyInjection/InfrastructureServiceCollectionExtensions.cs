@@ -2,6 +2,12 @@ using Dalsavan.Application.Affiliates;
 using Dalsavan.Application.Backend;
 using Dalsavan.Application.Featured;
 using Dalsavan.Infrastructure.Backend;
+using Dalsavan.Application.Accounts;
+using Dalsavan.Application.Providers;
+using Dalsavan.Application.Shell;
+using Dalsavan.Infrastructure.Providers.Gog;
+using Dalsavan.Infrastructure.Providers.Steam;
+using Dalsavan.Infrastructure.Shell;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavan.Infrastructure;
@@ -19,6 +25,11 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IAffiliateService, BackendAffiliateService>();
 
         // Library and providers
+        services.AddSingleton<IExternalLinkService, ExternalLinkService>();
+        services.AddSingleton<GogApiClient>();
+        services.AddSingleton<IGameProvider, GogProvider>();
+        services.AddSingleton<IProviderAccountConnector, GogAccountConnector>();
+        services.AddSingleton<IGameProvider, SteamProvider>();
 
         // Metadata, prices and wishlist
 

@@ -26,6 +26,7 @@ public static class AppDataPaths
     public static string FeaturedCache => Path.Combine(CacheRoot, "featured.json");
     public static string UiSettings => Path.Combine(Root, "ui-settings.json");
     public static string Downloads => Path.Combine(Root, "downloads.json");
+    public static string GogCredentials => Path.Combine(Root, "gog-credentials.json");
     public static string TrayNotificationShown => Path.Combine(Root, "tray-notification-shown");
     public static string NileExecutable => ToolExecutable("nile");
     public static string NileVersionFile => Path.Combine(Tools, "nile", "version.txt");

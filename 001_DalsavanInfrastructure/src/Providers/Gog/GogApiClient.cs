@@ -355,7 +355,7 @@ internal sealed class GogApiClient
     {
         // One shared client serves every request. The four-minute timeout applies to each single
         // request, not to a whole library load.
-        HttpClient client = new() { Timeout = TimeSpan.FromMinutes(4) };
+        HttpClient client = new(new GogHostRedirectHandler()) { Timeout = TimeSpan.FromMinutes(4) };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("Dalsavan/0.1");
         return client;
     }
