@@ -19,6 +19,12 @@ using Dalsavan.Infrastructure.Providers.Epic;
 using Dalsavan.Infrastructure.Providers.Local;
 using Dalsavan.Infrastructure.Providers;
 using Dalsavan.Infrastructure.Wishlist;
+using Dalsavan.Application.Accounts;
+using Dalsavan.Application.Providers;
+using Dalsavan.Application.Shell;
+using Dalsavan.Infrastructure.Providers.Gog;
+using Dalsavan.Infrastructure.Providers.Steam;
+using Dalsavan.Infrastructure.Shell;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavan.Infrastructure;
@@ -54,6 +60,11 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<GameInstallService>();
         services.AddSingleton<GameLaunchService>();
         services.AddSingleton<GameUninstallService>();
+        services.AddSingleton<IExternalLinkService, ExternalLinkService>();
+        services.AddSingleton<GogApiClient>();
+        services.AddSingleton<IGameProvider, GogProvider>();
+        services.AddSingleton<IProviderAccountConnector, GogAccountConnector>();
+        services.AddSingleton<IGameProvider, SteamProvider>();
 
         // Metadata, prices and wishlist
         services.AddSingleton<IIgdbMetadataService, BackendIgdbMetadataService>();
