@@ -26,6 +26,7 @@ using Dalsavan.Infrastructure.Providers.Gog;
 using Dalsavan.Infrastructure.Providers.Steam;
 using Dalsavan.Infrastructure.Shell;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Dalsavan.Infrastructure;
 
@@ -82,6 +83,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IPromotionService, PromotionService>();
         services.AddSingleton<IStoreLinkResolver, StoreLinkResolver>();
         services.AddSingleton<IWishlistRepository, JsonWishlistRepository>();
+
+        // Metadata fetched while the program runs (e.g. a Library card's hover prefetch), read by the pages
+        services.TryAddSingleton<IGameMetadataOverlay, GameMetadataOverlay>();
 
         return services;
     }
