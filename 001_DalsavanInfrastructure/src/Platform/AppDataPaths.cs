@@ -28,6 +28,7 @@ public static class AppDataPaths
     public static string LocalGames => Path.Combine(Root, "local-games.json");
     public static string LibraryCache => Path.Combine(CacheRoot, "library.json");
     public static string Downloads => Path.Combine(Root, "downloads.json");
+    public static string GogCredentials => Path.Combine(Root, "gog-credentials.json");
     public static string TrayNotificationShown => Path.Combine(Root, "tray-notification-shown");
     public static string RegionSettings => Path.Combine(Root, "region-settings.json");
     public static string Wishlist => Path.Combine(Root, "wishlist.json");
