@@ -193,7 +193,7 @@ internal static class StringTable
         ["Wishlist.Summary"] = "{0} · {1} em promoção",
         ["Wishlist.ImportLoading"] = "Buscando a lista de desejos da Steam…",
         ["Wishlist.ImportProgress"] = "Importando {0} de {1}…",
-        ["Wishlist.ImportDone"] = "{0} jogos novos importados da Steam.",
+        ["Wishlist.ImportDone"] = "Jogos novos importados da Steam: {0}.",
         ["Wishlist.ImportFailed"] = "Não foi possível importar: {0}",
         ["Wishlist.InvalidTarget"] = "Digite um preço válido, por exemplo 49,90.",
         ["Wishlist.OfflineText"] = "Mostrando os últimos preços conhecidos até a conexão voltar.",

@@ -9,7 +9,8 @@ namespace Dalsavan.Desktop.Services;
 /// </summary>
 public sealed class SteamLinkService
 {
-    private const string RedirectUri = "dalsavan://steam/linked";
+    // No redirect: the desktop polls the account, and the backend's own page confirms the link.
+    private const string RedirectUri = "";
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
     private readonly IBackendAccountService _backend;
     private readonly IExternalLinkService _links;

@@ -10,21 +10,20 @@ namespace Dalsavan.Desktop.ViewModels.Settings;
 
 /// <summary>
 /// The games added by hand: the list from ILocalGameLibrary and one editor for adding or editing.
-/// Every saved change is followed by a library refresh, so the library page shows it.
+/// Every saved change is followed by a library refresh, so the library page shows it; back leads
+/// to Settings.
 /// </summary>
 public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewModel
 {
     private static LocalizationService L => LocalizationService.Instance;
     private readonly ILocalGameLibrary _library;
-    private readonly Action _back;
-    private readonly Func<Task> _libraryChanged;
+    private readonly MainViewModel _shell;
     private LocalGameEntry? _editing;
 
-    public LocalGamesPageViewModel(ILocalGameLibrary library, Action back, Func<Task> libraryChanged)
+    public LocalGamesPageViewModel(ILocalGameLibrary library, MainViewModel shell)
     {
         _library = library;
-        _back = back;
-        _libraryChanged = libraryChanged;
+        _shell = shell;
     }
 
     public ObservableCollection<LocalGameRowViewModel> Games { get; } = [];
@@ -68,7 +67,7 @@ public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewMo
     }
 
     [RelayCommand]
-    private void Back() => _back();
+    private void Back() => _shell.ActivateNavigation(NavigationKey.Settings);
 
     [RelayCommand]
     private void Add() => OpenEditor(null);
@@ -109,7 +108,7 @@ public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewMo
 
         Cancel();
         await LoadAsync();
-        await _libraryChanged();
+        await _shell.RefreshAsync();
     }
 
     private void Edit(LocalGameRowViewModel row) => OpenEditor(row.Entry);
@@ -125,7 +124,7 @@ public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewMo
 
         if (_editing?.Id == row.Entry.Id) Cancel();
         await LoadAsync();
-        await _libraryChanged();
+        await _shell.RefreshAsync();
     }
 
     private void OpenEditor(LocalGameEntry? entry)

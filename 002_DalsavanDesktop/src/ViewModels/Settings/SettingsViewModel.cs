@@ -93,7 +93,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IPageViewModel
 
     [RelayCommand]
     private void OpenLocalGames() =>
-        _shell.ShowPage(new LocalGamesPageViewModel(_localGames, () => _shell.ActivateNavigation(NavigationKey.Settings), _shell.RefreshAsync));
+        _shell.ShowPage(new LocalGamesPageViewModel(_localGames, _shell));
 
     [RelayCommand]
     private void OpenDiagnostics()
