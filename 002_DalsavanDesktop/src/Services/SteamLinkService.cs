@@ -1,5 +1,6 @@
 using Dalsavan.Application.Backend;
 using Dalsavan.Application.Shell;
+using Dalsavan.Desktop.Localization;
 
 namespace Dalsavan.Desktop.Services;
 
@@ -22,12 +23,17 @@ public sealed class SteamLinkService
     }
 
     /// <summary>
-    /// Returns the sync result once the account is linked, or null when the link expired first.
+    /// Returns the sync result once the account is linked, a failed one when the authorization page
+    /// could not be opened, or null when the link expired first.
     /// </summary>
     public async Task<BackendSteamSyncResult?> LinkAsync(CancellationToken cancellationToken = default)
     {
         var link = await _backend.StartSteamLinkAsync(RedirectUri, cancellationToken);
-        await _links.OpenAsync(link.AuthorizationUrl, cancellationToken);
+        if (!await _links.OpenAsync(link.AuthorizationUrl, cancellationToken))
+        {
+            return new BackendSteamSyncResult(false, 0, LocalizationService.Instance.Format("Settings.SteamLinkNotOpened", link.AuthorizationUrl));
+        }
+
         while (DateTimeOffset.UtcNow < link.ExpiresAt)
         {
             var account = await _backend.GetAccountAsync(cancellationToken);
