@@ -1,7 +1,15 @@
 using Dalsavan.Application.Affiliates;
 using Dalsavan.Application.Backend;
 using Dalsavan.Application.Featured;
+using Dalsavan.Application.Metadata;
+using Dalsavan.Application.Pricing;
+using Dalsavan.Application.Steam;
+using Dalsavan.Application.Wishlist;
 using Dalsavan.Infrastructure.Backend;
+using Dalsavan.Infrastructure.Demo;
+using Dalsavan.Infrastructure.Metadata;
+using Dalsavan.Infrastructure.Pricing;
+using Dalsavan.Infrastructure.Wishlist;
 using Dalsavan.Application.Accounts;
 using Dalsavan.Application.Providers;
 using Dalsavan.Application.Shell;
@@ -23,6 +31,8 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IBackendTokenStore, BackendTokenStore>();
         services.AddSingleton<IFeaturedService, BackendFeaturedService>();
         services.AddSingleton<IAffiliateService, BackendAffiliateService>();
+        services.AddSingleton<IBackendAccountService, BackendAccountService>();
+        services.AddSingleton<IBackendConnectionService, BackendConnectionService>();
 
         // Library and providers
         services.AddSingleton<IExternalLinkService, ExternalLinkService>();
@@ -32,6 +42,21 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IGameProvider, SteamProvider>();
 
         // Metadata, prices and wishlist
+        services.AddSingleton<IIgdbMetadataService, BackendIgdbMetadataService>();
+        services.AddSingleton<IHltbMetadataService, HltbMetadataService>();
+        services.AddSingleton<SteamStoreClient>();
+        services.AddSingleton<ISteamStoreMetadataService>(provider => provider.GetRequiredService<SteamStoreClient>());
+        services.AddSingleton<ISteamMediaService>(provider => provider.GetRequiredService<SteamStoreClient>());
+        services.AddSingleton<ILocalizedDescriptionService>(provider => provider.GetRequiredService<SteamStoreClient>());
+        services.AddSingleton<IRegionSettingsStore, RegionSettingsStore>();
+        services.AddSingleton<BackendPriceService>();
+        services.AddSingleton<IGamePriceService>(provider => provider.GetRequiredService<BackendPriceService>());
+        services.AddSingleton<IPriceHistoryService>(provider => provider.GetRequiredService<BackendPriceService>());
+        services.AddSingleton<IPriceProvider, DemoPriceProvider>();
+        services.AddSingleton<IPriceProvider, BackendPriceProvider>();
+        services.AddSingleton<IPromotionService, PromotionService>();
+        services.AddSingleton<IStoreLinkResolver, StoreLinkResolver>();
+        services.AddSingleton<IWishlistRepository, JsonWishlistRepository>();
 
         return services;
     }
