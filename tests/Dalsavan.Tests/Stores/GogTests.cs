@@ -22,7 +22,7 @@ public sealed class GogTests : IAsyncLifetime
         await _stub.StartAsync();
         Environment.SetEnvironmentVariable("DALSAVAN_GOG_URL", _stub.Urls.First() + "/gog");
         Environment.SetEnvironmentVariable("DALSAVAN_DATA_DIR", Path.Combine(_dir, "app"));
-        _services = new ServiceCollection().AddLogging().AddSingleton<Dalsavan.Application.Backend.IBackendAccountService>(_ => null!).AddDalsavanInfrastructure().BuildServiceProvider();
+        _services = new ServiceCollection().AddLogging().AddDalsavanInfrastructure().BuildServiceProvider();
     }
 
     public async ValueTask DisposeAsync()
