@@ -50,14 +50,14 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<AmazonProvider>();
         services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<EpicProvider>());
         services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<AmazonProvider>());
-        services.AddSingleton<IGameProvider, LocalGameProvider>();
-        services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<EpicProvider>());
-        services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<AmazonProvider>());
         services.AddSingleton<IExternalLinkService, ExternalLinkService>();
         services.AddSingleton<GogApiClient>();
         services.AddSingleton<IGameProvider, GogProvider>();
         services.AddSingleton<IProviderAccountConnector, GogAccountConnector>();
         services.AddSingleton<IGameProvider, SteamProvider>();
+        services.AddSingleton<IGameProvider, LocalGameProvider>();
+        services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<EpicProvider>());
+        services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<AmazonProvider>());
         services.AddSingleton<IGameProviderRegistry, GameProviderRegistry>();
         services.AddSingleton<LibraryService>();
         services.AddSingleton<GameInstallService>();

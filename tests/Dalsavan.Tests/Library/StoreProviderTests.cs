@@ -117,9 +117,10 @@ public sealed class StoreProviderTests : IDisposable
         var hades = snapshot.Games.Single(game => game.Title == "Hades");
         Assert.Equal(["epic", "amazon"], hades.Ownerships.Select(ownership => ownership.ProviderId));
         Assert.Equal(["Hollow Knight Soundtrack", "Stardew Valley Soundtrack"], snapshot.Addons.Select(addon => addon.Title).Order());
-        Assert.All(snapshot.Providers, provider => Assert.True(provider.IsConnected));
-        Assert.Empty(snapshot.Warnings!);
-        Assert.Equal(new LibraryLoadProgress(3, 3, "Biblioteca atualizada"), progress[^1]);
+        // GOG is signed out here and Steam's backend is not running: only Steam warns.
+        Assert.All(snapshot.Providers.Where(provider => provider.Id is not ("gog" or "steam")), provider => Assert.True(provider.IsConnected));
+        Assert.All(snapshot.Warnings!, warning => Assert.StartsWith("Steam:", warning));
+        Assert.Equal(new LibraryLoadProgress(5, 5, "Biblioteca atualizada"), progress[^1]);
 
         var cached = await _env.Get<LibraryService>().LoadCachedAsync();
         Assert.Equal(
@@ -139,8 +140,9 @@ public sealed class StoreProviderTests : IDisposable
 
         var snapshot = await services.GetRequiredService<LibraryService>().RefreshAsync();
 
-        Assert.Equal("Amazon Games: nile não encontrado. Instale-o ou informe NILE_PATH.", Assert.Single(snapshot.Warnings!));
-        Assert.Equal(["epic", "amazon", "local"], snapshot.Providers.Select(provider => provider.Id));
+        // Steam's backend is not running here either.
+        Assert.Equal("Amazon Games: nile não encontrado. Instale-o ou informe NILE_PATH.", snapshot.Warnings![0]);
+        Assert.Equal(["epic", "amazon", "gog", "steam", "local"], snapshot.Providers.Select(provider => provider.Id));
         Assert.Equal(["epic"], snapshot.Games.Single(game => game.Title == "Hades").Ownerships.Select(ownership => ownership.ProviderId));
     }
 }
