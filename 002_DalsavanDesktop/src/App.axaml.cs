@@ -92,7 +92,8 @@ public class App : Avalonia.Application
         }
     }
 
-    public override void OnFrameworkInitializationCompleted()
+    /// <summary>The program's services, as the running program and the tests build them.</summary>
+    internal static ServiceProvider BuildServices()
     {
         var collection = new ServiceCollection();
         collection.AddLogging(builder =>
@@ -118,7 +119,12 @@ public class App : Avalonia.Application
         // Transient, so each resolution creates a new view model; the window keeps the one
         // resolved at start-up.
         collection.AddTransient<MainViewModel>();
-        Services = collection.BuildServiceProvider();
+        return collection.BuildServiceProvider();
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        Services = BuildServices();
         var diagnosticsLogger = Services.GetRequiredService<ILogger<App>>();
         diagnosticsLogger.LogInformation(
             "Dalsavan iniciado. Versão={Version}; OS={OS}; Runtime={Runtime}",

@@ -318,7 +318,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
     }
 
-    private void SetSnapshot(LibrarySnapshot snapshot)
+    internal void SetSnapshot(LibrarySnapshot snapshot)
     {
         Snapshot = snapshot;
         OnPropertyChanged(nameof(Snapshot));
@@ -329,7 +329,10 @@ public sealed partial class MainViewModel : ViewModelBase
     private void UpdateConnection()
     {
         var connectedStores = Snapshot?.Providers.Count(provider => provider.Id != "local" && !provider.IsDemo && provider.IsAccountLinked) ?? 0;
-        ConnectionSummary = L.Format("Shell.ConnectionSummary", connectedStores, L.Get("Shell.Backend." + _connection.Status));
+        ConnectionSummary = L.Format(
+            "Shell.ConnectionSummary",
+            DisplayFormat.CountLabel(connectedStores, L.Get("Shell.ConnectedStore"), L.Get("Shell.ConnectedStores")),
+            L.Get("Shell.Backend." + _connection.Status));
         HasStatusBadge = _connection.Status is BackendConnectionStatus.Offline or BackendConnectionStatus.Degraded;
         StatusBadgeText = HasStatusBadge ? L.Get("Shell.Badge." + _connection.Status) : string.Empty;
         StatusBadgeToolTip = _connection.Message;

@@ -6,6 +6,7 @@ using Dalsavan.Application.Library;
 using Dalsavan.Application.Metadata;
 using Dalsavan.Application.Shell;
 using Dalsavan.Desktop.Localization;
+using Dalsavan.Desktop.Presentation;
 using Dalsavan.Desktop.Services;
 using Dalsavan.Desktop.ViewModels.Components;
 using Dalsavan.Domain.Catalog;
@@ -36,6 +37,7 @@ public sealed partial class LibraryPageViewModel : ViewModelBase, IPageViewModel
     private readonly GameSessionTracker _sessionTracker;
 
     private LibrarySnapshot? _shownSnapshot;
+    private Task? _loadTask;
     private List<GameCardViewModel> _cards = [];
     private List<GameCardViewModel> _filtered = [];
     private IReadOnlyList<FeaturedSlideViewModel> _slides = [];
@@ -103,24 +105,35 @@ public sealed partial class LibraryPageViewModel : ViewModelBase, IPageViewModel
     public string SuggestionTitle => L.Get("Library.SuggestTitle");
     public string SuggestionSubtitle => L.Get("Library.SuggestSubtitle");
 
-    /// <summary>Rebuilds the cards when the shell's snapshot changed since the last load.</summary>
-    public async Task LoadAsync()
+    /// <summary>
+    /// Rebuilds the cards when the shell's snapshot changed since the last load; a call during a
+    /// load waits for that load.
+    /// </summary>
+    public Task LoadAsync()
     {
         StartCarousel();
         var snapshot = _shell.Snapshot;
-        if (snapshot is null || ReferenceEquals(snapshot, _shownSnapshot))
+        if (snapshot is not null && !ReferenceEquals(snapshot, _shownSnapshot))
         {
-            return;
+            _shownSnapshot = snapshot;
+            _loadTask = LoadSnapshotAsync(snapshot);
         }
 
-        _shownSnapshot = snapshot;
+        return _loadTask ?? Task.CompletedTask;
+    }
+
+    private async Task LoadSnapshotAsync(LibrarySnapshot snapshot)
+    {
         var providers = snapshot.Providers.ToDictionary(provider => provider.Id, StringComparer.Ordinal);
         _cards = snapshot.Games
             .Select(game => new GameCardViewModel(_metadataOverlay.Resolve(game), providers, _shell.OpenGame, PlayAsync, PrefetchAsync))
             .OrderBy(card => card.Title, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
         var storeCount = _cards.SelectMany(card => card.Stores).Select(store => store.StoreId).Distinct().Count();
-        Summary = L.Format("Library.Summary", _cards.Count, storeCount);
+        Summary = L.Format(
+            "Library.Summary",
+            DisplayFormat.CountLabel(_cards.Count, L.Get("Library.GameSingular"), L.Get("Library.GamePlural")),
+            DisplayFormat.CountLabel(storeCount, L.Get("Common.StoreSingular"), L.Get("Common.StorePlural")));
         LastSyncText = L.Format("Library.LastSync", snapshot.SyncedAt.ToLocalTime().ToString("g", L.Culture));
         // Games added by hand need no account, so only store accounts count for the hint.
         ShowConnectAccountsHint = !snapshot.Providers.Any(provider => provider.Id != "local" && !provider.IsDemo && provider.IsAccountLinked);
@@ -301,7 +314,7 @@ public sealed partial class LibraryPageViewModel : ViewModelBase, IPageViewModel
         HasLibraryGames = LibraryGames.Count > 0;
         ShowLoadMore = rest.Count > _visibleCount;
         var shown = installed.Count + rest.Count;
-        GameCountText = L.Format("Library.GameCount", shown);
+        GameCountText = DisplayFormat.CountLabel(shown, L.Get("Library.GameSingular"), L.Get("Library.GamePlural"));
         IsEmpty = _shownSnapshot is not null && shown == 0;
         EmptyTitle = L.Get(_cards.Count == 0 ? "Library.EmptyTitle" : "Library.NoMatchTitle");
         EmptyMessage = L.Get(_cards.Count == 0 ? "Library.EmptyMessage" : "Library.NoMatchMessage");
