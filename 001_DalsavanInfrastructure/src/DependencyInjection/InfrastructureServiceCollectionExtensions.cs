@@ -19,8 +19,6 @@ using Dalsavan.Infrastructure.Providers.Epic;
 using Dalsavan.Infrastructure.Providers.Local;
 using Dalsavan.Infrastructure.Providers;
 using Dalsavan.Infrastructure.Wishlist;
-using Dalsavan.Application.Accounts;
-using Dalsavan.Application.Providers;
 using Dalsavan.Application.Shell;
 using Dalsavan.Infrastructure.Providers.Gog;
 using Dalsavan.Infrastructure.Providers.Steam;
