@@ -1,5 +1,3 @@
-using Dalsavan.Domain.Games;
-using Dalsavan.Infrastructure.Media;
 using Avalonia.Controls;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -44,6 +44,7 @@ public partial class GameDetailsViewModel : ViewModelBase
     private readonly Action _wishlistChanged;
     private readonly Func<Task> _associateLocalLaunch;
     private readonly Func<Task> _refreshLibraryAfterInstall;
+    private readonly IServiceProvider _services;
     private CancellationTokenSource? _installCancellation;
     private InstallCancellationState? _installControl;
     private PriceHistory? _priceHistory;
@@ -75,8 +76,12 @@ public partial class GameDetailsViewModel : ViewModelBase
         Action wishlistChanged,
         Func<Task> associateLocalLaunch,
         Func<Task> refreshLibraryAfterInstall,
-        string? backLabel = null)
+        string? backLabel = null,
+        IServiceProvider? services = null)
     {
+        // Services the constructor is not given (store links, wishlist sync, session tracking)
+        // come from the application's container unless a caller hands its own.
+        _services = services ?? App.Services;
         _game = game;
         _wishlistRepository = wishlistRepository;
         _launchService = launchService;
@@ -103,18 +108,72 @@ public partial class GameDetailsViewModel : ViewModelBase
         // Keeps one library entry per catalog id, the first in snapshot order, so duplicate
         // catalog ids never make ToDictionary throw and later duplicates are ignored.
         _libraryGames = snapshot.Games
-            .GroupBy(g => g.CatalogId, StringComparer.Ordinal)
+            .GroupBy(g => g.Id, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         // Only app ids with at least one installed addon are kept, and the value is the first
         // installed one; ids whose addons are all uninstalled are left out entirely.
         _ownedAddons = snapshot.Addons
-            .GroupBy(a => a.AppId, StringComparer.Ordinal)
+            .GroupBy(a => a.ProviderAddonId, StringComparer.Ordinal)
             .Where(g => g.Any(a => a.IsInstalled))
             .ToDictionary(g => g.Key, g => g.First(a => a.IsInstalled), StringComparer.Ordinal);
-        // Every display field below is filled from this single resolved metadata record, so the
-        // constructor reads the overlay once and not per property.
-        var metadata = metadataOverlay.Resolve(game, true).Metadata;
         Title = game.Title;
+        CoverBrush = DisplayFormat.CoverGradient(game.AccentColor);
+        HeroBrush = DisplayFormat.HeroGradient(game.AccentColor);
+        AccentBrush = DisplayFormat.Brush(game.AccentColor, "#7C5CFF");
+        CoverInitials = DisplayFormat.Initials(game.Title);
+        ApplyMetadata(game);
+        IsStorylineExpanded = false;
+        ToggleStorylineCommand = new RelayCommand(ToggleStoryline);
+
+        // Ownerships are resolved against the provider map built above, so that map must exist
+        // before this line runs.
+        Ownerships = game.Ownerships.Select(ownership => new OwnershipViewModel(ownership, _providers)).ToArray();
+        Offers = Array.Empty<OfferViewModel>();
+        BestOffer = null;
+        IsInstalled = game.IsInstalled;
+        // A game with no ownership is treated as a catalog entry, which also changes the default
+        // back label.
+        IsCatalogOnly = !game.IsOwned;
+        BackLabel = backLabel ?? (IsCatalogOnly ? L.Get("Game.BackToCatalog") : L.Get("Common.BackToLibrary"));
+        OwnershipCountLabel = DisplayFormat.CountLabel(
+            Ownerships.Count,
+            L.Get("Common.StoreSingular"),
+            L.Get("Common.StorePlural"));
+        // Both install flags are computed after IsInstalled and IsCatalogOnly are set, since they
+        // depend on the ownership and install state above.
+        CanInstall = ComputeCanInstall();
+        CanUninstall = ComputeCanUninstall();
+        // Runs with an empty offer list, so the page starts in its searching state until offers
+        // arrive.
+        UpdateOfferState();
+        BackCommand = new RelayCommand(() => _back());
+        OpenCriticCommand = new AsyncRelayCommand(OpenCriticAsync);
+        OpenIgdbCommand = new AsyncRelayCommand(OpenIgdbAsync);
+        OpenHltbCommand = new AsyncRelayCommand(OpenHltbAsync);
+        // CanExecute reads live state; these commands only reflect changes once their
+        // CanExecuteChanged is raised.
+        CancelInstallCommand = new RelayCommand(CancelInstall, () => ActiveInstall is not null);
+        RequestUninstallCommand = new RelayCommand(RequestUninstall, () => CanUninstall);
+        ConfirmUninstallCommand = new AsyncRelayCommand(ConfirmUninstallAsync, () => IsUninstallConfirmationVisible);
+        CancelUninstallCommand = new RelayCommand(CancelUninstall);
+        UseHistoryTargetCommand = new AsyncRelayCommand(UseHistoryTargetAsync, () => HasHistoryTarget);
+        AssociateLocalLaunchCommand = new AsyncRelayCommand(_associateLocalLaunch);
+        ToggleNotesExpandedCommand = new RelayCommand(() => IsNotesExpanded = !IsNotesExpanded);
+        OpenNoteEditorCommand = new RelayCommand(OpenNoteEditor);
+        CancelNoteEditorCommand = new RelayCommand(CancelNoteEditor);
+        SaveNoteCommand = new AsyncRelayCommand(SaveNoteAsync);
+        DeleteNoteCommand = new AsyncRelayCommand<GameNoteViewModel>(DeleteNoteAsync);
+    }
+
+    /// <summary>
+    /// Fills the page's display fields from the game as the metadata overlay resolves it; runs at
+    /// construction and again after enrichment.
+    /// </summary>
+    private void ApplyMetadata(Game game)
+    {
+        // Every display field below is filled from this single resolved metadata record, so the
+        // page reads the overlay once and not per property.
+        var metadata = _metadataOverlay.Resolve(game, true).Metadata;
         Summary = metadata.Summary ?? L.Get("Game.SummaryUnavailable");
         // An explicit summary language wins; detection only runs on the summary text when none is
         // given, and the result is normalized either way.
@@ -131,10 +190,6 @@ public partial class GameDetailsViewModel : ViewModelBase
         PlatformsText = DisplayFormat.Platforms(metadata.Platforms);
         CoverUrl = metadata.CoverUrl;
         HeroUrl = metadata.HeroUrl;
-        CoverBrush = DisplayFormat.CoverGradient(game.AccentColor);
-        HeroBrush = DisplayFormat.HeroGradient(game.AccentColor);
-        AccentBrush = DisplayFormat.Brush(game.AccentColor, "#7C5CFF");
-        CoverInitials = DisplayFormat.Initials(game.Title);
 
         // Blank or whitespace urls are dropped before numbering, so the screenshot indexes stay
         // contiguous from 1 with no gaps.
@@ -180,47 +235,6 @@ public partial class GameDetailsViewModel : ViewModelBase
         // Without a stored HowLongToBeat url the link falls back to a title search.
         HltbUrl = metadata.HltbUrl ?? "https://howlongtobeat.com/?q=" + Uri.EscapeDataString(game.Title);
         ApplyRichMetadata(metadata);
-        IsStorylineExpanded = false;
-        ToggleStorylineCommand = new RelayCommand(ToggleStoryline);
-
-        // Ownerships are resolved against the provider map built above, so that map must exist
-        // before this line runs.
-        Ownerships = game.Ownerships.Select(ownership => new OwnershipViewModel(ownership, _providers)).ToArray();
-        Offers = Array.Empty<OfferViewModel>();
-        BestOffer = null;
-        IsInstalled = game.IsInstalled;
-        // A game with no ownership is treated as a catalog entry, which also changes the default
-        // back label.
-        IsCatalogOnly = !game.IsOwned;
-        BackLabel = backLabel ?? (IsCatalogOnly ? L.Get("Game.BackToCatalog") : L.Get("Common.BackToLibrary"));
-        OwnershipCountLabel = DisplayFormat.CountLabel(
-            Ownerships.Count,
-            L.Get("Common.StoreSingular"),
-            L.Get("Common.StorePlural"));
-        // Both install flags are computed after IsInstalled and IsCatalogOnly are set, since they
-        // depend on the ownership and install state above.
-        CanInstall = ComputeCanInstall();
-        CanUninstall = ComputeCanUninstall();
-        // Runs with an empty offer list, so the page starts in its searching state until offers
-        // arrive.
-        UpdateOfferState();
-        BackCommand = new RelayCommand(() => _back());
-        OpenCriticCommand = new AsyncRelayCommand(OpenCriticAsync);
-        OpenIgdbCommand = new AsyncRelayCommand(OpenIgdbAsync);
-        OpenHltbCommand = new AsyncRelayCommand(OpenHltbAsync);
-        // CanExecute reads live state; these commands only reflect changes once their
-        // CanExecuteChanged is raised.
-        CancelInstallCommand = new RelayCommand(CancelInstall, () => ActiveInstall is not null);
-        RequestUninstallCommand = new RelayCommand(RequestUninstall, () => CanUninstall);
-        ConfirmUninstallCommand = new AsyncRelayCommand(ConfirmUninstallAsync, () => IsUninstallConfirmationVisible);
-        CancelUninstallCommand = new RelayCommand(CancelUninstall);
-        UseHistoryTargetCommand = new AsyncRelayCommand(UseHistoryTargetAsync, () => HasHistoryTarget);
-        AssociateLocalLaunchCommand = new AsyncRelayCommand(_associateLocalLaunch);
-        ToggleNotesExpandedCommand = new RelayCommand(() => IsNotesExpanded = !IsNotesExpanded);
-        OpenNoteEditorCommand = new RelayCommand(OpenNoteEditor);
-        CancelNoteEditorCommand = new RelayCommand(CancelNoteEditor);
-        SaveNoteCommand = new AsyncRelayCommand(SaveNoteAsync);
-        DeleteNoteCommand = new AsyncRelayCommand<GameNoteViewModel>(DeleteNoteAsync);
     }
 
     public ObservableCollection<GameNoteViewModel> Notes { get; } =
@@ -273,16 +287,14 @@ public partial class GameDetailsViewModel : ViewModelBase
 
     private IReadOnlyList<ChipViewModel> _alternativeNames = Array.Empty<ChipViewModel>();
 
+    [ObservableProperty]
     private IReadOnlyList<ChipViewModel> _themes = Array.Empty<ChipViewModel>();
 
     private IReadOnlyList<ChipViewModel> _keywords = Array.Empty<ChipViewModel>();
 
-    private IReadOnlyList<WebsiteLinkViewModel> _websites = Array.Empty<WebsiteLinkViewModel>();
-
     private IReadOnlyList<LanguageSupportViewModel> _languageSupports = Array.Empty<LanguageSupportViewModel>();
 
-    private IReadOnlyList<AgeRatingViewModel> _ageRatings = Array.Empty<AgeRatingViewModel>();
-
+    [ObservableProperty]
     private IReadOnlyList<ChipViewModel> _gameModes = Array.Empty<ChipViewModel>();
 
     private IReadOnlyList<RelatedGameViewModel> _dlcs = Array.Empty<RelatedGameViewModel>();

@@ -14,7 +14,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
     /// </summary>
     public partial class GameDetailsView : global::Avalonia.Controls.UserControl
     {
-        private class XamlClosure_5
+        private partial class XamlClosure_5
         {
             public static object Build_22(global::System.IServiceProvider param)
             {

@@ -10,9 +10,6 @@ using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
-using Dalsavan.Application.DTOs;
-using Dalsavan.Application.Interfaces;
-using Dalsavan.Application.Services;
 using Dalsavan.Desktop.Controls;
 using Dalsavan.Desktop.Services;
 using Dalsavan.Desktop.ViewModels;
@@ -27,14 +24,14 @@ public partial class GameDetailsView : UserControl
 {
     /// <summary>
     /// Templates are static and built by factories, so each list item gets fresh controls while all
-    /// views share one template object; bindings resolve against the item's Label and Command by
+    /// views share one template object; bindings resolve against the item's Label and OpenCommand by
     /// name.
     /// </summary>
     private static readonly FuncDataTemplate<object> LinkButtonTemplate = new((_, _) => new Button
     {
         Classes = { "link" },
         [!ContentControl.ContentProperty] = new Binding("Label"),
-        [!Button.CommandProperty] = new Binding("Command"),
+        [!Button.CommandProperty] = new Binding("OpenCommand"),
         Margin = new Thickness(0, 0, 14, 0)
     });
 
@@ -55,13 +52,13 @@ public partial class GameDetailsView : UserControl
         {
             new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Name"),
+                [!TextBlock.TextProperty] = new Binding("Language"),
                 FontSize = 11
             },
             new TextBlock
             {
                 [Grid.ColumnProperty] = 1,
-                [!TextBlock.TextProperty] = new Binding("Detail"),
+                [!TextBlock.TextProperty] = new Binding("Supports"),
                 FontSize = 9,
                 Foreground = new ImmutableSolidColorBrush(0xFFAEB8CB),
                 TextAlignment = TextAlignment.Right
@@ -96,8 +93,8 @@ public partial class GameDetailsView : UserControl
                 {
                     // DecodeWidth is twice the 44-pixel display width, so the image stays sharp at
                     // 2x display scaling while decoding far fewer pixels than a full-size source.
-                    [!RemoteImage.UrlProperty] = new Binding("ImageUrl"),
-                    [!Visual.IsVisibleProperty] = new Binding("HasImage"),
+                    [!RemoteImage.UrlProperty] = new Binding("CoverUrl"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasCover"),
                     Width = 44,
                     Height = 44,
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -106,7 +103,7 @@ public partial class GameDetailsView : UserControl
                 },
                 new Border
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("!HasImage"),
+                    [!Visual.IsVisibleProperty] = new Binding("!HasCover"),
                     Width = 44,
                     Height = 44,
                     CornerRadius = new CornerRadius(8),
@@ -114,7 +111,7 @@ public partial class GameDetailsView : UserControl
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("Value"),
+                        [!TextBlock.TextProperty] = new Binding("Rating"),
                         FontSize = 13,
                         FontWeight = FontWeight.Bold,
                         Foreground = new ImmutableSolidColorBrush(0xFFCFE1FF),
@@ -124,14 +121,14 @@ public partial class GameDetailsView : UserControl
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("Caption"),
+                    [!TextBlock.TextProperty] = new Binding("Organization"),
                     FontSize = 9,
                     Foreground = new ImmutableSolidColorBrush(0xFFAEB8CB),
                     HorizontalAlignment = HorizontalAlignment.Center
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("Value"),
+                    [!TextBlock.TextProperty] = new Binding("Rating"),
                     FontSize = 10,
                     FontWeight = FontWeight.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Center

@@ -12,7 +12,7 @@ namespace Dalsavan.Desktop.Views.GameDetails;
 public partial class GameDetailsView
 {
     /// <summary>
-    /// Each call returns a fresh template whose items bind MediaThumbnail from the item's
+    /// Each call returns a fresh template whose items bind Url from the item's
     /// DataContext; the item type is left as object, so the binding is resolved by name at runtime.
     /// </summary>
     private IDataTemplate CreateGalleryItemTemplate() =>
@@ -38,7 +38,7 @@ public partial class GameDetailsView
                     Background = new SolidColorBrush(Color.FromRgb(16, 21, 31)),
                     Child = new RemoteImage
                     {
-                        [!RemoteImage.UrlProperty] = new Binding("MediaThumbnail"),
+                        [!RemoteImage.UrlProperty] = new Binding("Url"),
                         DecodeWidth = 472,
                         Stretch = Stretch.UniformToFill,
                     }

@@ -10,6 +10,7 @@ public partial class GameDetailsView : UserControl
     public GameDetailsView()
     {
         InitializeComponent();
+        UseCodeTemplates();
     }
 
     private void TrailerItem_Click(object? sender, RoutedEventArgs e)

@@ -76,7 +76,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 FontSize = 9
             };
             firstCaption.Classes.Add("caption");
-            firstCaption.Bind(TextBlock.TextProperty, new Binding("Developer"));
+            firstCaption.Bind(TextBlock.TextProperty, new Binding("TypeLabel"));
             content.Children.Add(firstCaption);
 
             var secondCaption = new TextBlock
@@ -84,7 +84,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 FontSize = 9
             };
             secondCaption.Classes.Add("caption");
-            secondCaption.Bind(TextBlock.TextProperty, new Binding("ReleaseInfo"));
+            secondCaption.Bind(TextBlock.TextProperty, new Binding("YearLabel"));
             content.Children.Add(secondCaption);
 
             var badges = new StackPanel
@@ -102,7 +102,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 0xFFB7F5DFu));
 
             badges.Children.Add(BuildBadge(
-                "IsInLibrary",
+                "IsOwned",
                 "Filter.InLibrary",
                 0xDD16243Au,
                 0x554B79B8u,

@@ -138,8 +138,8 @@ namespace Dalsavan.Desktop.Views.GameDetails
             }
 
             /// <summary>
-            /// Builds the overlay strip from OverlayLeftCaption, OverlayCenter and
-            /// OverlayRightCaption in the inherited DataContext. The left caption keeps the default
+            /// Builds the overlay strip from DateLabel, ShopName and PriceLabel in the inherited
+            /// DataContext (a PriceHistoryPointViewModel). The left caption keeps the default
             /// column 0.
             /// </summary>
             public static object Build_20(IServiceProvider serviceProvider)
@@ -156,7 +156,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 leftText.Classes.Add("caption");
-                leftText.Bind(TextBlock.TextProperty, new Binding("OverlayLeftCaption"));
+                leftText.Bind(TextBlock.TextProperty, new Binding("DateLabel"));
                 grid.Children.Add(leftText);
 
                 // Only the centre caption trims with an ellipsis. It sits in the star column and
@@ -169,7 +169,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                centerText.Bind(TextBlock.TextProperty, new Binding("OverlayCenter"));
+                centerText.Bind(TextBlock.TextProperty, new Binding("ShopName"));
                 Grid.SetColumn(centerText, 1);
                 grid.Children.Add(centerText);
 
@@ -179,7 +179,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     FontWeight = FontWeight.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                rightText.Bind(TextBlock.TextProperty, new Binding("OverlayRightCaption"));
+                rightText.Bind(TextBlock.TextProperty, new Binding("PriceLabel"));
                 Grid.SetColumn(rightText, 2);
                 grid.Children.Add(rightText);
 
