@@ -27,7 +27,7 @@ public sealed partial class GalleryViewModel : ViewModelBase
 
     public string Counter => LocalizationService.Instance.Format("Gallery.Counter", _gameTitle, Position + 1, _images.Count);
 
-    public string Mode => LocalizationService.Instance.Get("Gallery.Screenshots");
+    public string Mode => LocalizationService.Instance.Get("Game.Screenshots");
 
     public bool HasMultiple => _images.Count > 1;
 

@@ -20,12 +20,13 @@ public sealed class OwnershipViewModel
         TitleMark = provider?.Name ?? ProviderVisuals.FriendlyName(ownership.ProviderId);
         AccentShort = ProviderVisuals.ShortName(ownership.ProviderId, TitleMark);
         AccentBrushSoft = DisplayFormat.Brush(provider?.AccentColor, "#7C5CFF");
+        // Where the game is: its folder once installed, else the store account holding it.
         MainNavigationSource = ownership.IsInstalled && !string.IsNullOrWhiteSpace(ownership.InstallPath)
             ? ownership.InstallPath
-            : L.Get("Filter.InLibrary");
+            : provider?.AccountName ?? string.Empty;
         LevelLabel = ownership.IsDemo
             ? L.Get("Game.Demo")
-            : ownership.IsInstalled ? L.Get("Badge.Installed") : L.Get("Common.Owned");
+            : ownership.IsInstalled ? L.Get("Badge.Installed") : L.Get("Filter.InLibrary");
     }
 
     public GameOwnership Ownership { get; }
