@@ -51,6 +51,11 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<AmazonProvider>();
         services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<EpicProvider>());
         services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<AmazonProvider>());
+        services.AddSingleton<IExternalLinkService, ExternalLinkService>();
+        services.AddSingleton<GogApiClient>();
+        services.AddSingleton<IGameProvider, GogProvider>();
+        services.AddSingleton<IProviderAccountConnector, GogAccountConnector>();
+        services.AddSingleton<IGameProvider, SteamProvider>();
         services.AddSingleton<IGameProvider, LocalGameProvider>();
         services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<EpicProvider>());
         services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<AmazonProvider>());
@@ -59,11 +64,6 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<GameInstallService>();
         services.AddSingleton<GameLaunchService>();
         services.AddSingleton<GameUninstallService>();
-        services.AddSingleton<IExternalLinkService, ExternalLinkService>();
-        services.AddSingleton<GogApiClient>();
-        services.AddSingleton<IGameProvider, GogProvider>();
-        services.AddSingleton<IProviderAccountConnector, GogAccountConnector>();
-        services.AddSingleton<IGameProvider, SteamProvider>();
 
         // Metadata, prices and wishlist
         services.AddSingleton<IIgdbMetadataService, BackendIgdbMetadataService>();
