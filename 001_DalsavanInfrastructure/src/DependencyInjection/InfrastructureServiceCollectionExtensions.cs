@@ -14,16 +14,17 @@ using Dalsavan.Infrastructure.Library;
 using Dalsavan.Infrastructure.Metadata;
 using Dalsavan.Infrastructure.Pricing;
 using Dalsavan.Infrastructure.Processes;
-using Dalsavan.Infrastructure.Providers;
 using Dalsavan.Infrastructure.Providers.Amazon;
 using Dalsavan.Infrastructure.Providers.Epic;
 using Dalsavan.Infrastructure.Providers.Local;
+using Dalsavan.Infrastructure.Providers;
 using Dalsavan.Infrastructure.Wishlist;
 using Dalsavan.Application.Shell;
 using Dalsavan.Infrastructure.Providers.Gog;
 using Dalsavan.Infrastructure.Providers.Steam;
 using Dalsavan.Infrastructure.Shell;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Dalsavan.Infrastructure;
 
@@ -80,6 +81,9 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IPromotionService, PromotionService>();
         services.AddSingleton<IStoreLinkResolver, StoreLinkResolver>();
         services.AddSingleton<IWishlistRepository, JsonWishlistRepository>();
+
+        // Metadata fetched while the program runs (e.g. a Library card's hover prefetch), read by the pages
+        services.TryAddSingleton<IGameMetadataOverlay, GameMetadataOverlay>();
 
         return services;
     }
