@@ -127,8 +127,12 @@ public sealed partial class SettingsViewModel : ViewModelBase, IPageViewModel
     [RelayCommand]
     private Task RefreshDevicesAsync() => LoadDevicesAsync();
 
+    /// <summary>
+    /// Rebuilt from the providers' current state; each row keeps the last sign-in message shown.
+    /// </summary>
     private void LoadAccounts()
     {
+        var messages = Accounts.ToDictionary(account => account.Id, account => account.Message);
         Accounts.Clear();
         foreach (var provider in _registry.Providers)
         {
@@ -139,7 +143,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IPageViewModel
                 isSteam || connector is not null,
                 !isSteam && connector?.SupportsTerminalFallback == true,
                 ConnectAsync,
-                ConnectInTerminalAsync));
+                ConnectInTerminalAsync) { Message = messages.GetValueOrDefault(provider.Info.Id) ?? string.Empty });
         }
     }
 
@@ -218,9 +222,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IPageViewModel
             row.Message = message;
             if (!success) return;
             await _shell.RefreshAsync();
-            var index = Accounts.IndexOf(row);
             LoadAccounts();
-            if (index >= 0 && index < Accounts.Count) Accounts[index].Message = message;
         }
         catch (Exception error)
         {

@@ -274,12 +274,14 @@ public sealed partial class WishlistViewModel : ViewModelBase, IPageViewModel, I
 
     private async Task RefreshCardAsync(WishlistCardViewModel card, bool offline)
     {
-        // Offline, or when the backend fails, the offer the cached library holds is shown.
+        // Offline, or when the backend fails, the last offer the card showed is kept, else the one
+        // the cached library holds.
+        var cached = card.BestOffer ?? card.Game?.BestOffer;
         try
         {
             if (offline)
             {
-                card.ApplyOfflinePrice(card.Game?.BestOffer);
+                card.ApplyOfflinePrice(cached);
                 return;
             }
 
@@ -288,7 +290,7 @@ public sealed partial class WishlistViewModel : ViewModelBase, IPageViewModel, I
         }
         catch
         {
-            card.ApplyOfflinePrice(card.Game?.BestOffer);
+            card.ApplyOfflinePrice(cached);
             return;
         }
 
