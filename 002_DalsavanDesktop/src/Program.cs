@@ -41,7 +41,8 @@ public static class Program
     /// </summary>
     internal static bool TryBecomeFirstInstance(string name)
     {
-        var mutex = new Mutex(false, name);
+        // Global: on Linux a plain name is seen only within the login session that made it.
+        var mutex = new Mutex(false, @"Global\" + name);
         bool owned;
         try
         {
