@@ -8,6 +8,7 @@ using Dalsavan.Application.Backend;
 using Dalsavan.Application.Library;
 using Dalsavan.Application.Metadata;
 using Dalsavan.Application.Pricing;
+using Dalsavan.Application.Providers;
 using Dalsavan.Application.Shell;
 using Dalsavan.Application.Wishlist;
 using Dalsavan.Desktop.Localization;
@@ -168,7 +169,17 @@ public sealed partial class MainViewModel : ViewModelBase
             NotifyWishlistChanged,
             () =>
             {
-                ShowPage(ActivatorUtilities.CreateInstance<LocalGamesPageViewModel>(_services, this));
+                // The local games page, to add the game's executable; its back returns to this game page.
+                var gamePage = CurrentPage;
+                var gameTitle = CurrentPageTitle;
+                ShowPage(new LocalGamesPageViewModel(
+                    Get<ILocalGameLibrary>(),
+                    () =>
+                    {
+                        CurrentPageTitle = gameTitle;
+                        _ = ShowAsync(gamePage);
+                    },
+                    RefreshAsync));
                 return Task.CompletedTask;
             },
             RefreshAsync);
