@@ -68,7 +68,7 @@ public partial class GameDetailsViewModel : IPageViewModel
     [ObservableProperty] private string? _wishlistStatus;
     [ObservableProperty] private bool _isInstalled;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(InstallCommand))] private bool _canInstall;
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RequestUninstallCommand))] private bool _canUninstall;
+    [ObservableProperty] private bool _canUninstall;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(CancelInstallCommand))] private DownloadItemViewModel? _activeInstall;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ConfirmUninstallCommand))] private bool _isUninstallConfirmationVisible;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(WishlistButtonText))] private bool _isInWishlist;
@@ -117,7 +117,7 @@ public partial class GameDetailsViewModel : IPageViewModel
         var running = _downloadCenter.Items.FirstOrDefault(item =>
             (item.IsActive || item.IsPaused) && string.Equals(item.Game.Id, _game.Id, StringComparison.Ordinal));
         if (running is not null)
-            Track(running);
+            _ = TrackAsync(running);
 
         await Task.WhenAll(
             EnrichAsync(),
@@ -512,7 +512,7 @@ public partial class GameDetailsViewModel : IPageViewModel
                 control.PreservePartial = false;
                 cancellation.Cancel();
             });
-        Track(item);
+        var followed = TrackAsync(item);
         var progress = new Progress<ProviderTaskProgress>(update =>
         {
             item.Update(update.Stage, update.Percent);
@@ -551,6 +551,10 @@ public partial class GameDetailsViewModel : IPageViewModel
             _installCancellation = null;
             _downloadCenter.Persist();
         }
+
+        // A paused download has not ended; otherwise the page settles before the command ends.
+        if (!item.IsPaused)
+            await followed;
     }
 
     private string? TransferLabel()
@@ -565,14 +569,32 @@ public partial class GameDetailsViewModel : IPageViewModel
         ? (bytes / (double)(1L << 30)).ToString("0.0", L.Culture) + " GB"
         : (bytes / (double)(1L << 20)).ToString("0.0", L.Culture) + " MB";
 
-    /// <summary>The page follows a download item, whether it runs from here or was resumed in Downloads.</summary>
-    private void Track(DownloadItemViewModel item)
+    /// <summary>
+    /// The page follows a download item, whether it runs from here or was resumed in Downloads,
+    /// until the item ends (completed, failed or cancelled; a paused item has not ended).
+    /// </summary>
+    private async Task TrackAsync(DownloadItemViewModel item)
     {
         if (ActiveInstall is not null)
             ActiveInstall.PropertyChanged -= OnInstallItemChanged;
         ActiveInstall = item;
         item.PropertyChanged += OnInstallItemChanged;
         ShowInstallState(item);
+        CanInstall = ComputeCanInstall();
+
+        await item.Completion;
+        if (!ReferenceEquals(item, ActiveInstall))
+            return;
+        item.PropertyChanged -= OnInstallItemChanged;
+        ShowInstallState(item);
+        ActiveInstall = null;
+        InstallTransferLabel = null;
+        if (item.IsCompleted)
+        {
+            SetInstalled(item.ProviderId, true, _installedPath);
+            _ = _refreshLibraryAfterInstall();
+        }
+
         CanInstall = ComputeCanInstall();
     }
 
@@ -593,20 +615,6 @@ public partial class GameDetailsViewModel : IPageViewModel
             : item.IsPaused ? L.Get("Game.InstallPausedTitle")
             : item.IsCompleted ? L.Get("Game.InstallDoneTitle")
             : L.Get("Game.InstallStoppedTitle");
-        if (item.IsActive || item.IsPaused)
-            return;
-
-        // Completed, failed or cancelled: the page lets go of the item.
-        item.PropertyChanged -= OnInstallItemChanged;
-        ActiveInstall = null;
-        InstallTransferLabel = null;
-        if (item.IsCompleted)
-        {
-            SetInstalled(item.ProviderId, true, _installedPath);
-            _ = _refreshLibraryAfterInstall();
-        }
-
-        CanInstall = ComputeCanInstall();
     }
 
     private void CancelInstall() => ActiveInstall?.Cancel();
@@ -631,6 +639,7 @@ public partial class GameDetailsViewModel : IPageViewModel
         IsInstalled = _game.IsInstalled;
         CanInstall = ComputeCanInstall();
         CanUninstall = ComputeCanUninstall();
+        RequestUninstallCommand.NotifyCanExecuteChanged();
     }
 
     private void RequestUninstall() => IsUninstallConfirmationVisible = true;
