@@ -14,13 +14,11 @@ using Dalsavan.Infrastructure.Library;
 using Dalsavan.Infrastructure.Metadata;
 using Dalsavan.Infrastructure.Pricing;
 using Dalsavan.Infrastructure.Processes;
+using Dalsavan.Infrastructure.Providers;
 using Dalsavan.Infrastructure.Providers.Amazon;
 using Dalsavan.Infrastructure.Providers.Epic;
 using Dalsavan.Infrastructure.Providers.Local;
-using Dalsavan.Infrastructure.Providers;
 using Dalsavan.Infrastructure.Wishlist;
-using Dalsavan.Application.Accounts;
-using Dalsavan.Application.Providers;
 using Dalsavan.Application.Shell;
 using Dalsavan.Infrastructure.Providers.Gog;
 using Dalsavan.Infrastructure.Providers.Steam;
@@ -53,6 +51,11 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<AmazonProvider>();
         services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<EpicProvider>());
         services.AddSingleton<IGameProvider>(provider => provider.GetRequiredService<AmazonProvider>());
+        services.AddSingleton<IExternalLinkService, ExternalLinkService>();
+        services.AddSingleton<GogApiClient>();
+        services.AddSingleton<IGameProvider, GogProvider>();
+        services.AddSingleton<IProviderAccountConnector, GogAccountConnector>();
+        services.AddSingleton<IGameProvider, SteamProvider>();
         services.AddSingleton<IGameProvider, LocalGameProvider>();
         services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<EpicProvider>());
         services.AddSingleton<IProviderAccountConnector>(provider => provider.GetRequiredService<AmazonProvider>());
@@ -61,11 +64,6 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<GameInstallService>();
         services.AddSingleton<GameLaunchService>();
         services.AddSingleton<GameUninstallService>();
-        services.AddSingleton<IExternalLinkService, ExternalLinkService>();
-        services.AddSingleton<GogApiClient>();
-        services.AddSingleton<IGameProvider, GogProvider>();
-        services.AddSingleton<IProviderAccountConnector, GogAccountConnector>();
-        services.AddSingleton<IGameProvider, SteamProvider>();
 
         // Metadata, prices and wishlist
         services.AddSingleton<IIgdbMetadataService, BackendIgdbMetadataService>();
