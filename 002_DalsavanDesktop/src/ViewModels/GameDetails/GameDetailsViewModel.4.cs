@@ -159,7 +159,10 @@ public partial class GameDetailsViewModel : IPageViewModel
                 Videos = steam.Videos,
                 MetadataSource = string.Empty
             });
-        if (description.Result is { Text: { Length: > 0 } text } localized)
+        // A description in another language (the store's fallback) only fills a missing summary.
+        if (description.Result is { Text: { Length: > 0 } text } localized
+            && (NormalizeLanguage(localized.Language) == "pt-BR"
+                || string.IsNullOrWhiteSpace(_metadataOverlay.Resolve(_game).Metadata.Summary)))
             _metadataOverlay.Apply(_game.Id, new GameMetadata
             {
                 Title = _game.Title,
@@ -515,6 +518,9 @@ public partial class GameDetailsViewModel : IPageViewModel
         var followed = TrackAsync(item);
         var progress = new Progress<ProviderTaskProgress>(update =>
         {
+            // Reports still queued when the install ends must not overwrite its final state.
+            if (!item.IsActive)
+                return;
             item.Update(update.Stage, update.Percent);
             _installBytesDownloaded = update.BytesDownloaded ?? _installBytesDownloaded;
             _installBytesTotal = update.BytesTotal ?? _installBytesTotal;
@@ -611,6 +617,9 @@ public partial class GameDetailsViewModel : IPageViewModel
         IsInstallProgressIndeterminate = item.IsActive && item.IsIndeterminate;
         InstallProgressLabel = $"{item.Progress:0}%";
         InstallStatus = item.Status;
+        // Byte counts come only from an install this page runs, so they go once it stops.
+        if (!item.IsActive)
+            InstallTransferLabel = null;
         InstallPanelLabel = item.IsActive ? L.Format("Game.InstallingVia", item.Store)
             : item.IsPaused ? L.Get("Game.InstallPausedTitle")
             : item.IsCompleted ? L.Get("Game.InstallDoneTitle")
