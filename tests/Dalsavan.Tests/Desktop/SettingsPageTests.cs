@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using Avalonia.Headless.XUnit;
 using Dalsavan.Application.Backend;
+using Dalsavan.Application.Providers;
 using Dalsavan.Desktop.Services;
 using Dalsavan.Desktop.ViewModels.Settings;
 using Dalsavan.Infrastructure.Platform;
@@ -36,7 +37,7 @@ public sealed class SettingsPageTests
         await using var host = await PagesHost.StartAsync();
         var executable = Path.Combine(host.Root, "jogo.sh");
         File.WriteAllText(executable, "#!/bin/sh\n");
-        var page = host.Page<LocalGamesPageViewModel>();
+        var page = new LocalGamesPageViewModel(host.Get<ILocalGameLibrary>(), () => { }, host.Shell.RefreshAsync);
         await page.LoadAsync();
         page.AddCommand.Execute(null);
 

@@ -10,20 +10,21 @@ namespace Dalsavan.Desktop.ViewModels.Settings;
 
 /// <summary>
 /// The games added by hand: the list from ILocalGameLibrary and one editor for adding or editing.
-/// Every saved change is followed by a library refresh, so the library page shows it; back leads
-/// to Settings.
+/// Every saved change is followed by a library refresh, so the library page shows it.
 /// </summary>
 public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewModel
 {
     private static LocalizationService L => LocalizationService.Instance;
     private readonly ILocalGameLibrary _library;
-    private readonly MainViewModel _shell;
+    private readonly Action _back;
+    private readonly Func<Task> _libraryChanged;
     private LocalGameEntry? _editing;
 
-    public LocalGamesPageViewModel(ILocalGameLibrary library, MainViewModel shell)
+    public LocalGamesPageViewModel(ILocalGameLibrary library, Action back, Func<Task> libraryChanged)
     {
         _library = library;
-        _shell = shell;
+        _back = back;
+        _libraryChanged = libraryChanged;
     }
 
     public ObservableCollection<LocalGameRowViewModel> Games { get; } = [];
@@ -67,7 +68,7 @@ public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewMo
     }
 
     [RelayCommand]
-    private void Back() => _shell.ActivateNavigation(NavigationKey.Settings);
+    private void Back() => _back();
 
     [RelayCommand]
     private void Add() => OpenEditor(null);
@@ -108,7 +109,7 @@ public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewMo
 
         Cancel();
         await LoadAsync();
-        await _shell.RefreshAsync();
+        await _libraryChanged();
     }
 
     private void Edit(LocalGameRowViewModel row) => OpenEditor(row.Entry);
@@ -124,7 +125,7 @@ public sealed partial class LocalGamesPageViewModel : ViewModelBase, IPageViewMo
 
         if (_editing?.Id == row.Entry.Id) Cancel();
         await LoadAsync();
-        await _shell.RefreshAsync();
+        await _libraryChanged();
     }
 
     private void OpenEditor(LocalGameEntry? entry)

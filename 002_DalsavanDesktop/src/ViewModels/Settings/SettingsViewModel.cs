@@ -93,7 +93,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IPageViewModel
 
     [RelayCommand]
     private void OpenLocalGames() =>
-        _shell.ShowPage(new LocalGamesPageViewModel(_localGames, _shell));
+        _shell.ShowPage(new LocalGamesPageViewModel(_localGames, () => _shell.ActivateNavigation(NavigationKey.Settings), _shell.RefreshAsync));
 
     [RelayCommand]
     private void OpenDiagnostics()
