@@ -177,6 +177,8 @@ public sealed class DownloadCenter
 
         var progress = new Progress<ProviderTaskProgress>(update =>
         {
+            // Reports still queued when the install ends must not overwrite its final state.
+            if (!item.IsActive) return;
             item.Update(update.Stage, update.Percent);
             // Saves at most once per 5-point change, e.g. at 0, 5.2, 10.3, to limit store writes
             // during progress.

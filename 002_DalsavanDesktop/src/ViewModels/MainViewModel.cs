@@ -127,6 +127,8 @@ public sealed partial class MainViewModel : ViewModelBase
             // An unreadable cache only means the sync below is the first load.
         }
 
+        // The wishlist syncs with the backend at start, whichever page is open.
+        _ = Get<WishlistBackendSyncService>().SyncAllAsync();
         await RefreshAsync();
     }
 
