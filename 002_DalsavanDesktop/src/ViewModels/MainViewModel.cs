@@ -128,8 +128,9 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         // The wishlist syncs with the backend at start, whichever page is open.
-        _ = Get<WishlistBackendSyncService>().SyncAllAsync();
+        var wishlistSync = Get<WishlistBackendSyncService>().SyncAllAsync();
         await RefreshAsync();
+        await wishlistSync;
     }
 
     /// <summary>Opens the game page; its back returns to the page that opened it.</summary>

@@ -20,6 +20,8 @@ internal sealed class StubToolsEnvironment : IDisposable
         Set("DALSAVAN_DATA_DIR", DataDir);
         Set("STUB_TOOL_STEP_SECONDS", "0.05");
         Set("NILE_PATH", null);
+        // No backend here: Steam's library read fails the same way on every machine.
+        Set("DALSAVAN_API_URL", "http://127.0.0.1:1");
         Set("PATH", StubBin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Services = new ServiceCollection().AddDalsavanInfrastructure().BuildServiceProvider();
     }
