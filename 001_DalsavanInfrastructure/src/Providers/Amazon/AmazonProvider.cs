@@ -108,8 +108,10 @@ internal sealed class AmazonProvider(IProcessRunner runner, NileLocator locator)
             return Task.FromResult(new ProviderActionResult(false, "Comece o login e informe o código recebido.", ProviderId: ProviderId));
         }
 
+        // The "--name=value" form keeps a value that starts with "-" (a base64url verifier can)
+        // from being read as an option.
         return SignInAsync(
-            ["register", "--code", code, "--code-verifier", login.CodeVerifier, "--serial", login.Serial, "--client-id", login.ClientId],
+            ["register", $"--code={code}", $"--code-verifier={login.CodeVerifier}", $"--serial={login.Serial}", $"--client-id={login.ClientId}"],
             cancellationToken);
     }
 
