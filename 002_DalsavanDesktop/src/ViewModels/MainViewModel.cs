@@ -68,6 +68,7 @@ public sealed partial class MainViewModel : ViewModelBase
             new(NavigationKey.Settings, L.Get("Shell.Nav.Settings"), Geometry.Parse("M10 2h4l.6 3 2.2 1.3 2.9-1 2 3.4-2.3 2v2.6l2.3 2-2 3.4-2.9-1-2.2 1.3-.6 3h-4l-.6-3-2.2-1.3-2.9 1-2-3.4 2.3-2v-2.6l-2.3-2 2-3.4 2.9 1L9.4 5zm2 7a3 3 0 1 0 0 6 3 3 0 0 0 0-6z")),
         ];
         _downloads.Items.CollectionChanged += OnDownloadsChanged;
+        _downloads.DownloadCompleted += () => Dispatcher.UIThread.Post(() => _ = RefreshAsync());
         foreach (var item in _downloads.Items)
         {
             item.PropertyChanged += OnDownloadChanged;

@@ -82,5 +82,12 @@ public sealed class DealsDiscoverDownloadsTests
         await download.Completion;
         Assert.Equal((true, 100d), (download.IsCompleted, download.Progress));
         Assert.Empty(new DownloadStore().Load());
+        // The shell refreshes the library on its own once the resumed download finishes.
+        for (var wait = 0; wait < 100 && host.Shell.Snapshot is null; wait++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(host.Shell.Snapshot?.Games.Single(game => game.Title == "Celeste").IsInstalled);
     }
 }
