@@ -15,8 +15,8 @@ public static partial class GameIdentity
             return string.Empty;
         }
 
-        // Cuts from the first edition word to the end, so "Alpha Remastered" and "Alpha" share one
-        // key.
+        // Cuts from the first edition word that follows another word (not "the") to the end, so
+        // "Alpha Remastered" and "Alpha" share one key while "Ultimate Chicken Horse" stays whole.
         normalized = EditionSuffixRegex().Replace(normalized, " ");
         return Compact(normalized);
     }
@@ -80,7 +80,7 @@ public static partial class GameIdentity
     }
 
     // Editions/suffix markers that should not split a game into a separate identity.
-    [GeneratedRegex(@"\b(?:the\s+)?(definitive|deluxe|ultimate|complete|game of the year|goty|director'?s cut|final cut|enhanced|remastered|legendary|anniversary)\b.*$", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
+    [GeneratedRegex(@"(?<=\b(?!the\b)\w.*)\b(?:the\s+)?(definitive|deluxe|ultimate|complete|game of the year|goty|director'?s cut|final cut|enhanced|remastered|legendary|anniversary)\b.*$", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
     private static partial Regex EditionSuffixRegex();
 
     [GeneratedRegex("[^a-z0-9]+", RegexOptions.Compiled)]

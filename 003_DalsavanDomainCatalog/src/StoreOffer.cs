@@ -14,7 +14,7 @@ public sealed record StoreOffer(
     string Currency,
     string? Url = null,
     DateTimeOffset? EndsAt = null,
-    bool IsDemo = true,
+    bool IsDemo = false,
     bool IsHistoricalLow = false,
     string? Region = null,
     // Nullable by design: rows predating the APITracker carrier (and any

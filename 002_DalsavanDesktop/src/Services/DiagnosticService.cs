@@ -264,7 +264,7 @@ public sealed class DiagnosticService
                 // the real output can exceed MaxLogBytes somewhat.
                 remaining -= Math.Min(take, sanitized.Length);
             }
-            catch
+            catch (Exception error) when (error is not OperationCanceledException)
             {
                 // Skip inaccessible log files; the main diagnostics remain available.
             }

@@ -138,7 +138,7 @@ public sealed class DownloadCenter
                 record.StoreId,
                 record.BasePath,
                 string.Equals(record.ProviderId, "epic", StringComparison.OrdinalIgnoreCase),
-                record.Status);
+                record.Status) { CreatedAt = record.CreatedAt };
             // The saved progress is shown until the resumed install reports its own.
             item.Update(string.Empty, record.Progress);
             // Every restored item starts paused, even one saved as active, because no task
@@ -265,6 +265,6 @@ public sealed class DownloadCenter
             item.IsPaused ? "paused" : "active",
             item.Status,
             item.Progress,
-            DateTimeOffset.UtcNow);
+            item.CreatedAt);
     }
 }

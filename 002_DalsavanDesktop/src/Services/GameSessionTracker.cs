@@ -123,9 +123,8 @@ public sealed class GameSessionTracker : IDisposable
         }
         finally
         {
-            // Runs after cancellation too; with an already cancelled token the clear call may
-            // fail, and that failure is swallowed.
-            await TryClearAsync(cancellationToken);
+            // Runs after cancellation too, so the clear call does not take the session's token.
+            await TryClearAsync(CancellationToken.None);
         }
     }
 
@@ -208,7 +207,8 @@ public sealed class GameSessionTracker : IDisposable
         var normalized = directory
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
             + Path.DirectorySeparatorChar;
-        foreach (var process in Process.GetProcesses())
+        var snapshot = Process.GetProcesses();
+        foreach (var process in snapshot)
         {
             using (process)
             {
@@ -225,6 +225,8 @@ public sealed class GameSessionTracker : IDisposable
                     var processPath = Path.GetFullPath(fileName);
                     if (processPath.StartsWith(normalized, StringComparison.OrdinalIgnoreCase))
                     {
+                        // The rest of the snapshot is not reached by the loop's using.
+                        foreach (var other in snapshot) other.Dispose();
                         return true;
                     }
                 }

@@ -81,17 +81,18 @@ public sealed partial class WishlistBackendSyncService
             // Read before any uploads, so the deletes below use the ignored set as it stood at the
             // start of this run.
             var ignored = await _repository.GetIgnoredAsync(cancellationToken);
+            var uploadedKeys = new List<string>();
             foreach (var item in localItems)
             {
-                try { await _backend.PutWishlistItemAsync(ToBackend(item), cancellationToken); }
+                try { await _backend.PutWishlistItemAsync(ToBackend(item), cancellationToken); uploadedKeys.Add(item.GameId); }
                 catch { }
             }
 
             if (remoteKeys is not null)
             {
-                // Local entries were just uploaded, so they count as known online; a later online
-                // removal of one of them will then be dropped locally.
-                remoteKeys.UnionWith(localItems.Select(item => item.GameId));
+                // Local entries just uploaded count as known online; a later online removal of one
+                // of them will then be dropped locally. One whose upload failed is not known yet.
+                remoteKeys.UnionWith(uploadedKeys);
                 await SaveRemoteKeysAsync(remoteKeys, cancellationToken);
             }
 

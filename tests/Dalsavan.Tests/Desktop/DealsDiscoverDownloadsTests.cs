@@ -35,6 +35,7 @@ public sealed class DealsDiscoverDownloadsTests
         // The simulated (demo) offers carry no source, so they are the unverified ones.
         Assert.Equal([9.19m, 14.69m, 25.99m, 25.99m, 28.49m, 36.79m], page.Deals.Select(deal => deal.Offer.Price));
         Assert.Equal(["epic", "epic"], page.Deals.Where(deal => deal.IsUnverified).Select(deal => deal.Offer.StoreId));
+        Assert.DoesNotContain(page.Deals, deal => deal.IsDemo);
         foreach (var store in page.StoreOptions.Where(store => store.Key != "gog"))
         {
             store.IsSelected = false;

@@ -3,6 +3,7 @@ using Dalsavan.Desktop.ViewModels;
 using Dalsavan.Infrastructure;
 using Dalsavan.Stubs;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavan.Tests.Desktop;
@@ -21,12 +22,19 @@ internal sealed class PagesHost : IAsyncDisposable, INotificationService
     public string DataDir => Path.Combine(Root, "app");
     public List<string> Notifications { get; } = [];
     public ServiceProvider Services { get; private set; } = null!;
+    /// <summary>The stand-in answers 503 to the requests this picks, as a backend failing for a moment.</summary>
+    public Func<HttpRequest, bool>? Refuse { get; set; }
     public MainViewModel Shell { get; private set; } = null!;
 
     public static async Task<PagesHost> StartAsync(Action<IServiceCollection>? replace = null)
     {
         var host = new PagesHost();
         host._stub = StubServer.Build(["--urls", "http://127.0.0.1:0", "--data-dir", Path.Combine(host.Root, "stub")]);
+        host._stub.Use(async (context, next) =>
+        {
+            if (host.Refuse?.Invoke(context.Request) == true) context.Response.StatusCode = 503;
+            else await next();
+        });
         await host._stub.StartAsync();
         var url = host._stub.Urls.First().TrimEnd('/');
         host.Set("DALSAVAN_DATA_DIR", host.DataDir);

@@ -24,6 +24,10 @@ public sealed class WishlistPageTests
         var (page, card) = await OpenAsync(host, Hades);
         Assert.Equal("R$ 50,00", card.PriceLabel);
         Assert.Equal("Moeda da oferta (BRL) difere da do alvo (USD)", card.TargetStatusLabel);
+        var changed = new List<string?>();
+        card.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        await page.RefreshPricesCommand.ExecuteAsync(null);
+        Assert.Contains(nameof(card.IsDiscounted), changed);
 
         card.TargetPriceText = "40,00";
         await page.SaveTargetAsync(card);
@@ -88,12 +92,17 @@ public sealed class WishlistPageTests
     }
 
     [AvaloniaFact]
-    public async Task The_start_sync_drops_locally_a_game_removed_online()
+    public async Task The_start_sync_drops_locally_a_game_removed_online_not_one_it_failed_to_upload()
     {
         await using var host = await PagesHost.StartAsync();
+        var backend = host.Get<IBackendAccountService>();
         await host.Get<IWishlistRepository>().AddAsync(Hades);
+        host.Refuse = request => request.Method == "PUT";
         await host.Get<WishlistBackendSyncService>().SyncAllAsync();
-        await host.Get<IBackendAccountService>().DeleteWishlistItemAsync(Hades.GameId);
+        host.Refuse = null;
+        await host.Get<WishlistBackendSyncService>().SyncAllAsync();
+        Assert.Contains(await backend.GetWishlistAsync(), item => item.GameKey == Hades.GameId);
+        await backend.DeleteWishlistItemAsync(Hades.GameId);
 
         var page = host.Page<WishlistViewModel>();
         await page.LoadAsync();

@@ -10,6 +10,7 @@ public sealed class DomainRulesTests
     [InlineData("The Witcher 3: Wild Hunt – Game of the Year Edition", "the witcher 3 wild hunt")]
     [InlineData("Death Stranding Director's Cut", "death stranding")]
     [InlineData("Alpha Remastered", "alpha")]
+    [InlineData("Ultimate Chicken Horse", "ultimate chicken horse")]
     [InlineData("   ", "")]
     public void CreateKey_NormalizesAndCutsEditionWords(string title, string key) =>
         Assert.Equal(key, GameIdentity.CreateKey(title));

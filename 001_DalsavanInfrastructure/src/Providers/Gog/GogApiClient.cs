@@ -66,7 +66,7 @@ internal sealed class GogApiClient
             using JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
             string? username = document.RootElement.TryGetProperty("username", out JsonElement value) ? value.GetString() : null;
             // Falls back to the id in the credentials when the response has no string id.
-            string id = document.RootElement.TryGetProperty("id", out JsonElement value2) ? value2.GetString() ?? credentials.UserId : credentials.UserId;
+            string id = GetString(document.RootElement, "id") ?? credentials.UserId;
             // A user without a usable name is reported as null, just like a failed request.
             return string.IsNullOrWhiteSpace(username) ? null : new GogUser(id, username);
         }
@@ -145,7 +145,7 @@ internal sealed class GogApiClient
                 if (record is not null) return record;
             }
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
         }
 
@@ -250,7 +250,7 @@ internal sealed class GogApiClient
                 MetadataSource = "GOG Produtos"
             }, isDlc);
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             return null;
         }
@@ -315,6 +315,7 @@ internal sealed class GogApiClient
     {
         if (game.ValueKind != JsonValueKind.Object ||
             !game.TryGetProperty(property, out JsonElement image) ||
+            image.ValueKind != JsonValueKind.Object ||
             !image.TryGetProperty("url_format", out JsonElement urlFormat))
             return null;
 

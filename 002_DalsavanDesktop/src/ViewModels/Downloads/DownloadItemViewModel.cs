@@ -50,6 +50,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
     public string? CoverUrl => Game.Metadata.CoverUrl;
     public string BasePath { get; }
     public bool CanPause { get; }
+    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
 
     [ObservableProperty]
     private string _status;

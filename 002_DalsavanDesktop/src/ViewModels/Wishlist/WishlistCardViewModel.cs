@@ -176,6 +176,8 @@ public sealed class WishlistCardViewModel : ObservableObject
     public void ApplyOffer(StoreOffer? offer)
     {
         _bestOffer = offer;
+        OnPropertyChanged(nameof(BestOffer));
+        OnPropertyChanged(nameof(IsDiscounted));
         if (offer is null)
         {
             PriceLabel = L.Get("Common.NoOffers");

@@ -135,6 +135,7 @@ public partial class GameDetailsView
                             FontSize = 12,
                             FontWeight = FontWeight.SemiBold,
                             MaxLines = 2,
+                            TextWrapping = TextWrapping.Wrap,
                             TextTrimming = TextTrimming.CharacterEllipsis,
                         },
                         new TextBlock

@@ -93,7 +93,7 @@ public partial class DiagnosticsWindow : Window {
             } else {
                 Process.Start(new ProcessStartInfo {
                     FileName = "xdg-open",
-                    Arguments = Path.GetDirectoryName(_lastPath) ?? string.Empty,
+                    ArgumentList = { Path.GetDirectoryName(_lastPath) ?? string.Empty },
                     UseShellExecute = true
                 });
             }
