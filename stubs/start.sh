@@ -31,4 +31,4 @@ export DALSAVAN_HLTB_URL="$url/hltb"
 
 runner=()
 [ -n "${DISPLAY:-}" ] || runner=(xvfb-run -a)
-"${runner[@]}" dotnet run --project "$root/002_DalsavanDesktop" -- "$@"
+"${runner[@]}" dotnet run --project "$root/src/Dalsavan.Desktop" -- "$@"
