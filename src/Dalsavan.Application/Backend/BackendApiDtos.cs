@@ -1,5 +1,3 @@
-using System;
-
 namespace Dalsavan.Application.Backend;
 
 #region 0.1.9 Edition Result DTOs

@@ -1,5 +1,3 @@
-using Dalsavan.Domain.Catalog;
-
 namespace Dalsavan.Application.Library;
 
 /// <summary>

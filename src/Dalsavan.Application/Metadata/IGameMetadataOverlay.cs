@@ -1,4 +1,3 @@
-using System;
 using Dalsavan.Domain.Catalog;
 
 namespace Dalsavan.Application.Metadata;

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Dalsavan.Domain.Catalog;
 
 namespace Dalsavan.Application.Pricing;

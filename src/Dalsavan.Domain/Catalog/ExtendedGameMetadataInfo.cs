@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace Dalsavan.Domain.Catalog;
 
 /// <summary>
