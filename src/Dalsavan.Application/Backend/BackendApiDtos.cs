@@ -1,7 +1,5 @@
 namespace Dalsavan.Application.Backend;
 
-#region 0.1.9 Edition Result DTOs
-
 /// <summary>
 /// Games holds the count reported by the sync; Message accompanies both success and failure.
 /// </summary>
@@ -9,10 +7,6 @@ public sealed record BackendSteamSyncResult(
     bool Success,
     int Games,
     string Message);
-
-#endregion
-
-#region 0.2.0 Backend DTOs
 
 public sealed record BackendPrivacy(
     bool LibrarySyncEnabled,
@@ -57,5 +51,3 @@ public sealed record BackendGameNote(
     string Kind,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt);
-
-#endregion
