@@ -3,7 +3,7 @@ using Dalsavan.Domain.Wishlist;
 namespace Dalsavan.Application.Wishlist;
 
 /// <summary>
-/// 想玩清单仓储接口。
+/// Stores the wishlist items.
 /// </summary>
 public interface IWishlistRepository
 {
