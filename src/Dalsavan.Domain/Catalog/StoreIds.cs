@@ -5,18 +5,6 @@ namespace Dalsavan.Domain.Catalog;
 /// identifiers read via the public retailer catalog endpoint (which folds
 /// unknowns into <c>other</c>), so these are the only ids that endpoint
 /// keeps verbatim and a client can resolve.
-///
-/// Why this exists (RESPONSIBILITIES §11 2026-09-16) — the block WAS duplicated
-/// six-plus ways pre-client-split (system web, legacy/member +
-/// legacy/download-manager inline lists, steam-store-bridge, provider-bridges,
-/// plus store-redirect's own mutable table): additive retailers (DreamGame,
-/// GamersGate, Noctre) updated in lockstep across all of them.
-/// The client module is a true leaf with no project refs, so the shared
-/// surface-agnostic vocabulary lives here, in `Dalsavan.Domain.Catalog`
-/// (already the abstract contract layer system web references), rather than
-/// depending "up" into a concrete app. Mirrors the lockstep contracts
-/// (`Providers/Directory.cs`, `Providers/EvaluateLink.cs`); new/renamed store
-/// ids update HERE once for the C# surfaces.
 /// </summary>
 public static class StoreIds
 {
