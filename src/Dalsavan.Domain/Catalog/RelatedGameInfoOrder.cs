@@ -1,28 +1,16 @@
 namespace Dalsavan.Domain.Catalog;
 
 /// <summary>
-/// Sorts a game's resolved related-content (`GameMetadata.Related`) into the one
-/// order every client renders it in (Flutter library detail, web detail cards,
-/// API consumers): runtime before tool before addon, so a game that ships a
+/// Sorts a game's related content into the one order the game details page
+/// renders it in: runtime before tool before addon, so a game that ships a
 /// soundtrack actually plays the game first instead of burying it in a list
 /// ordered by set population.
 ///
-/// Pure and shared rather than re-derived per frontend (the v1.3.2
-/// apps-render-only rule: an order the tray column and the Library screen
-/// should agree on means nothing if each computes its own). `ForDisplay` is
-/// idempotent over its own output — `OrderBy` is stable, so a second pass
-/// leaves an already-sorted list untouched — the property the web's
-/// remembered-last-sort pass depends on to be safe to apply unconditionally.
+/// `ForDisplay` is idempotent over its own output — `OrderBy` is stable, so a
+/// second pass leaves an already-sorted list untouched.
 ///
 /// Within one category kind, <b>by release date</b> (newest first), then A→Z.
-/// The release date is the publisher's own schema.org `datePublished` via
-/// `RelatedGameInfo.ReleaseDate`, normalised onto the same license-tier
-/// round-trip as the game body (PlaystationStoreJsonLd emits `datePublished`
-/// too, so PS games are date-sorted). Provenance stays licence-safe by
-/// construction (RESPONSIBILITIES 9.3.2, §9.6.7): this compares only the
-/// related `applications` already resolved inside an upstream-owned body,
-/// never fans out across operators. Titles are compared with
-/// `StringComparer.CurrentCultureIgnoreCase`.
+/// Titles are compared with `StringComparer.CurrentCultureIgnoreCase`.
 /// </summary>
 public static class RelatedGameInfoOrder
 {
