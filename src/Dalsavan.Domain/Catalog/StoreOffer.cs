@@ -17,7 +17,7 @@ public sealed record StoreOffer(
     bool IsDemo = false,
     bool IsHistoricalLow = false,
     string? Region = null,
-    // Nullable by design: rows predating the APITracker carrier (and any
+    // Nullable by design: rows predating this field (and any
     // provider path that never learns it) must not be forced into a value
     // just to have a constructor field.
     string? Source = null,
@@ -26,22 +26,14 @@ public sealed record StoreOffer(
     // `game_store` and a `download_store` offer tagged 'greenmangaming' — and
     // keying a location chip off `StoreId` alone made the pair indistinguishable.
     // Additive and nullable so every existing construction site and the device
-    // `CachedOffer` round-trip are untouched (§11 2026-05-08).
+    // library cache round-trip are untouched.
     string? StoreName = null,
-    // The offer's OWN checkout/"By from" URL as the storefront wrote it — a
-    // real https product page. Distinct from `Url`, which is normalised to
-    // the game's affiliate entry (`/{slug}`) on the pre-gate demo contract
-    // (see `CatalogComposer.FromGameDigest`); the location chips and the
-    // keyboard-open path want the shop's own absolute link, and deriving it
-    // by prefixing an assumed domain would turn a provenance marker into a
-    // promise. Null when the feed gave an id with no URL.
+    // The offer's OWN checkout/"Buy from" URL as the storefront wrote it — a
+    // real https product page. Distinct from `Url`; the store link opens this
+    // one first and falls back to `Url`. Null when the feed gave an id with no URL.
     string? DirectUrl = null,
-    // How `DirectUrl` was produced: `Observed` (the feed carried it, e.g. the
-    // APITracker object shape's `click_url`) or `Derived` (reconstructed from
-    // the publisher's own StoreId→origin architecture contract). Additive and
-    // nullable like `Source`; the wire grew the field in lockstep without a
-    // /v2 bump. Never goes on the screenshot-allowlist wire because no such
-    // endpoint is public in the first place (§RESPONSIBILITIES 9.6.7).
+    // How `DirectUrl` was produced: `Observed` (the feed carried it) or
+    // `Derived` (reconstructed from the StoreId). Nullable like `Source`.
     string? LinkSource = null)
 {
     /// <summary>
