@@ -308,7 +308,7 @@ internal sealed class GogApiClient
         // Prefers the en-US entry, then the "*" entry, then the first non-blank value in the map's
         // order, so a title given only in another language still counts.
         return GetString(value, "en-US") ?? GetString(value, "*") ??
-               value.EnumerateObject().Select(p => p.Value.GetString()).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
+               value.EnumerateObject().Select(entry => entry.Value.GetString()).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
     }
 
     private static string? ImageUrl(JsonElement game, string property)
