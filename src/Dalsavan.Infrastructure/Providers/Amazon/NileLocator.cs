@@ -1,3 +1,5 @@
+using Dalsavan.Infrastructure.Platform;
+
 namespace Dalsavan.Infrastructure.Providers.Amazon;
 
 internal sealed class NileLocator
@@ -47,8 +49,8 @@ internal sealed class NileLocator
                 return candidate;
         }
 
-        if (File.Exists(Dalsavan.Infrastructure.Platform.AppDataPaths.NileExecutable))
-            return Dalsavan.Infrastructure.Platform.AppDataPaths.NileExecutable;
+        if (File.Exists(AppDataPaths.NileExecutable))
+            return AppDataPaths.NileExecutable;
 
         var names = OperatingSystem.IsWindows()
             ? new[] { "nile.exe", "nile.cmd", "nile.bat" }
