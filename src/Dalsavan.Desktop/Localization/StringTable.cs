@@ -1,7 +1,7 @@
 namespace Dalsavan.Desktop.Localization;
 
 /// <summary>
-/// The pt-BR strings, by key. Each Desktop area adds its new keys inside its own marked block.
+/// The pt-BR strings, by key.
 /// </summary>
 internal static class StringTable
 {
@@ -146,7 +146,6 @@ internal static class StringTable
         ["Wishlist.Updating"] = "Atualizando…",
         ["Wishlist.WaitingPrice"] = "Aguardando preço",
 
-        // --- shell keys ---
         ["Common.Hours"] = "{0} h",
         ["Critic.Acclaimed"] = "Aclamado",
         ["Critic.Favorable"] = "Favorável",
@@ -183,8 +182,6 @@ internal static class StringTable
         ["Shell.SyncFailed"] = "Falha ao sincronizar: {0}",
         ["Shell.Syncing"] = "Sincronizando biblioteca…",
 
-        // --- gamepage keys ---
-        // (gamepage adds its new keys here)
         ["Gallery.Counter"] = "{0} • {1} de {2}",
         ["Game.About"] = "SOBRE",
         ["Game.AddToWishlist"] = "Adicionar à lista de desejos",
@@ -262,9 +259,6 @@ internal static class StringTable
         ["Game.WatchTrailer"] = "Assistir trailer",
         ["Game.Websites"] = "SITES",
 
-
-        // --- pages keys ---
-        // (pages adds its new keys here)
         ["Wishlist.AlertTitle"] = "Preço-alvo atingido",
         ["Wishlist.AlertMessage"] = "{0} está por {1} na {2}.",
         ["Wishlist.GameSingular"] = "jogo",
@@ -336,7 +330,5 @@ internal static class StringTable
         ["Downloads.Empty"] = "Nenhum download no momento.",
         ["Downloads.Pause"] = "Pausar",
         ["Downloads.Resume"] = "Retomar",
-
-
     };
 }
