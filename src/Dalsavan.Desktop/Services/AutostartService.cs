@@ -1,6 +1,6 @@
 namespace Dalsavan.Desktop.Services;
 
-// Registered by App; no job calls it yet, so it has no members.
+// Registered by App; nothing calls it yet, so it has no members.
 public interface IAutostartService
 {
 }
