@@ -36,8 +36,8 @@ public sealed class FolderPickerService : IFolderPicker
             }
             catch
             {
-                // Picker start locations são dicas; uma falha do SO não
-                // deve impedir a seleção da pasta.
+                // Picker start locations are hints; an OS failure must not
+                // keep the folder from being chosen.
             }
         }
 
