@@ -8,9 +8,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using Dalsavan.Desktop.Localization;
 using Dalsavan.Desktop.Services;
 using Dalsavan.Desktop.ViewModels;
 using Dalsavan.Desktop.Views;
+using Dalsavan.Desktop.Views.Downloads;
 using Dalsavan.Infrastructure;
 using Dalsavan.Infrastructure.Platform;
 using Microsoft.Extensions.DependencyInjection;
@@ -50,15 +52,15 @@ public class App : Avalonia.Application
             var mainWindow = _mainWindow;
             if (mainWindow is not null)
             {
-                var action = await new Dalsavan.Desktop.Views.Downloads.DownloadsExitWindow().ShowDialog<Dalsavan.Desktop.Views.Downloads.DownloadsExitAction>(mainWindow);
+                var action = await new DownloadsExitWindow().ShowDialog<DownloadsExitAction>(mainWindow);
                 // Stay keeps the app running; Pause pauses every download and Cancel cancels
                 // them before exiting.
-                if (action == Dalsavan.Desktop.Views.Downloads.DownloadsExitAction.Stay)
+                if (action == DownloadsExitAction.Stay)
                 {
                     return;
                 }
 
-                if (action == Dalsavan.Desktop.Views.Downloads.DownloadsExitAction.Pause)
+                if (action == DownloadsExitAction.Pause)
                 {
                     await downloads.PauseAllAsync();
                 }
@@ -84,7 +86,7 @@ public class App : Avalonia.Application
         try
         {
             var notifications = Services.GetRequiredService<INotificationService>();
-            await notifications.ShowAsync(Dalsavan.Desktop.Localization.LocalizationService.Instance.Get("Tray.MinimizedTitle"), Dalsavan.Desktop.Localization.LocalizationService.Instance.Get("Tray.MinimizedMessage"));
+            await notifications.ShowAsync(LocalizationService.Instance.Get("Tray.MinimizedTitle"), LocalizationService.Instance.Get("Tray.MinimizedMessage"));
             await File.WriteAllTextAsync(AppDataPaths.TrayNotificationShown, DateTimeOffset.UtcNow.ToString("O"));
         }
         catch
