@@ -235,11 +235,11 @@ public sealed class DownloadCenter
     /// </summary>
     private static Game ForProvider(Game game, string providerId)
     {
-        var ownership = game.Ownerships
+        var ownerships = game.Ownerships
             .Where(ownership => string.Equals(ownership.ProviderId, providerId, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
-        return ownership.Length == 0
+        return ownerships.Length == 0
             ? game
             : new Game
             {
@@ -247,7 +247,7 @@ public sealed class DownloadCenter
                 Title = game.Title,
                 MatchKey = game.MatchKey,
                 Metadata = game.Metadata,
-                Ownerships = ownership
+                Ownerships = ownerships
             };
     }
 
