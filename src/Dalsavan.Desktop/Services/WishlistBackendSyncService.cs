@@ -68,7 +68,7 @@ public sealed partial class WishlistBackendSyncService
                     {
                         GameId = remote.GameKey,
                         Title = remote.Title,
-                        TargetPrice = remote.TargetPriceCents is { } cents ? (decimal)cents / 100m : null,
+                        TargetPrice = remote.TargetPriceCents is { } cents ? cents / 100m : null,
                         TargetCurrency = string.IsNullOrWhiteSpace(remote.Currency) ? "BRL" : remote.Currency,
                         SteamAppId = remote.SteamAppId,
                         CoverUrl = remote.CoverUrl,
