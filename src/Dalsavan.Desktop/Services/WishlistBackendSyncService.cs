@@ -58,12 +58,12 @@ public sealed partial class WishlistBackendSyncService
                 }
 
                 var existingItems = await _repository.GetAllAsync(cancellationToken);
-                var knownRemoteKeys = existingItems.Select(item => item.GameId).ToHashSet(StringComparer.Ordinal);
+                var knownKeys = existingItems.Select(item => item.GameId).ToHashSet(StringComparer.Ordinal);
                 foreach (var remote in remoteItems.Where(item => !item.IsIgnored))
                 {
                     // Add returns false for a key already held locally or earlier in this same
                     // list, so duplicates are never inserted twice.
-                    if (string.IsNullOrWhiteSpace(remote.GameKey) || !knownRemoteKeys.Add(remote.GameKey)) continue;
+                    if (string.IsNullOrWhiteSpace(remote.GameKey) || !knownKeys.Add(remote.GameKey)) continue;
                     await _repository.AddAsync(new WishlistItem
                     {
                         GameId = remote.GameKey,
