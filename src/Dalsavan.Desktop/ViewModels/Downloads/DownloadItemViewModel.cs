@@ -61,7 +61,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
     [ObservableProperty]
     private bool _isIndeterminate = true;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _isActive = true;
 
     [ObservableProperty]
