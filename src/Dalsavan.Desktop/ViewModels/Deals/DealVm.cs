@@ -16,7 +16,7 @@ namespace Dalsavan.Desktop.ViewModels.Deals;
 /// </summary>
 public sealed class DealCardViewModel
 {
-    public DealCardViewModel(Game game, StoreOffer offer, ProviderInfo? provider, System.Action<Game> openGame, bool isUnverified = false)
+    public DealCardViewModel(Game game, StoreOffer offer, ProviderInfo? provider, Action<Game> openGame, bool isUnverified = false)
     {
         Game = game;
         Offer = offer;
@@ -42,11 +42,11 @@ public sealed class DealCardViewModel
         EndsLabel = offer.EndsAt.HasValue
             ? LocalizationService.Instance.Format(
                 "Deals.EndsIn",
-                System.Math.Max(0, (offer.EndsAt.Value - System.DateTimeOffset.UtcNow).TotalDays).ToString("0"))
+                Math.Max(0, (offer.EndsAt.Value - DateTimeOffset.UtcNow).TotalDays).ToString("0"))
             : LocalizationService.Instance.Get("Common.ActivePromotion");
         // Ownership only counts when a provider id matches the offer's store id exactly, case
         // included.
-        IsOwned = game.Ownerships.Any(ownership => System.StringComparer.Ordinal.Equals(ownership.ProviderId, offer.StoreId));
+        IsOwned = game.Ownerships.Any(ownership => StringComparer.Ordinal.Equals(ownership.ProviderId, offer.StoreId));
         IsDemo = offer.IsDemo;
         IsHistoricalLow = offer.IsHistoricalLow;
         IsUnverified = isUnverified;
