@@ -9,5 +9,5 @@ public sealed class StoreBadgeViewModel(string storeId, string displayName, stri
     public string StoreId { get; } = storeId;
     public string DisplayName { get; } = displayName;
     public IBrush Color { get; } = DisplayFormat.Brush(accentColor, "#7C5CFF");
-    public string StatusIcon { get; } = ProviderVisuals.ShortName(storeId, displayName);
+    public string ShortName { get; } = ProviderVisuals.ShortName(storeId, displayName);
 }

@@ -37,9 +37,9 @@ namespace Dalsavan.Desktop.Views.Library
                 // Child is set before the icon's bindings and values, so the text block is already
                 // in the tree when its Text binding resolves.
                 chip.Child = icon;
-                icon.Bind(TextBlock.TextProperty, new Binding("StatusIcon"));
+                icon.Bind(TextBlock.TextProperty, new Binding("ShortName"));
                 // At 7 points the icon is meant as a glyph inside a small padded chip, so longer
-                // StatusIcon text will widen the chip.
+                // ShortName text will widen the chip.
                 icon.FontSize = 7;
                 icon.FontWeight = FontWeight.Bold;
                 // The uint is a packed ARGB value. The top byte is alpha, so 0xFF.. is fully
