@@ -11,9 +11,9 @@ namespace Dalsavan.Desktop.Views.Library
 {
     public partial class LibraryPageView : UserControl
     {
-        private partial class XamlClosure_6
+        private static partial class PageTemplates
         {
-            public static object Build_3(IServiceProvider e)
+            public static object BuildStoreBadgePanel(IServiceProvider services)
             {
                 // Built fresh on every call, so each item gets its own panel. Template priority
                 // lets a local value or style setter on the panel override these defaults.
@@ -23,7 +23,7 @@ namespace Dalsavan.Desktop.Views.Library
                 return panel;
             }
 
-            public static object Build_4(IServiceProvider e)
+            public static object BuildStoreBadge(IServiceProvider services)
             {
                 // Chip fill and tooltip come from the item's Color and DisplayName. If Color is
                 // missing or not convertible, the binding leaves no background.
@@ -48,7 +48,7 @@ namespace Dalsavan.Desktop.Views.Library
                 return chip;
             }
 
-            public static object Build_5(IServiceProvider e)
+            public static object BuildFeaturedStoreBadgesPanel(IServiceProvider services)
             {
                 var panel = new StackPanel();
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -56,7 +56,7 @@ namespace Dalsavan.Desktop.Views.Library
                 return panel;
             }
 
-            public static object Build_6(IServiceProvider e)
+            public static object BuildFeaturedStoreBadge(IServiceProvider services)
             {
                 var badge = new Border();
                 badge.Background = new ImmutableSolidColorBrush(3004307234U);
@@ -75,7 +75,7 @@ namespace Dalsavan.Desktop.Views.Library
                 return badge;
             }
 
-            public static object Build_7(IServiceProvider e)
+            public static object BuildStoreOption(IServiceProvider services)
             {
                 var checkBox = new CheckBox();
                 checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
@@ -86,21 +86,21 @@ namespace Dalsavan.Desktop.Views.Library
                 return checkBox;
             }
 
-            public static object Build_8(IServiceProvider e)
+            public static object BuildInstalledGamesPanel(IServiceProvider services)
             {
                 var panel = new WrapPanel();
                 panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object Build_9(IServiceProvider e)
+            public static object BuildLibraryGamesPanel(IServiceProvider services)
             {
                 var panel = new WrapPanel();
                 panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object Build_10(IServiceProvider e)
+            public static object BuildSuggestionsPanel(IServiceProvider services)
             {
                 var grid = new UniformGrid();
                 // Three columns fixed, and rows grow with the item count. For example, 7 items

@@ -16,9 +16,9 @@ namespace Dalsavan.Desktop.Views.Library;
 
 public partial class LibraryPageView : UserControl
 {
-    private partial class XamlClosure_6
+    private static partial class PageTemplates
     {
-        public static object Build_11(IServiceProvider? e)
+        public static object BuildSuggestionCard(IServiceProvider? services)
         {
             var card = new Border
             {
@@ -107,7 +107,7 @@ public partial class LibraryPageView : UserControl
             openButton.Classes.Add("secondary");
             // The translation may come back as a binding, so the button text follows later
             // language changes; any other value is set once as fixed content.
-            object content = new TrExtension("Library.SuggestionOpen").ProvideValue(e);
+            object content = new TrExtension("Library.SuggestionOpen").ProvideValue(services);
             if (content is BindingBase contentBinding)
             {
                 openButton.Bind(ContentControl.ContentProperty, contentBinding);
