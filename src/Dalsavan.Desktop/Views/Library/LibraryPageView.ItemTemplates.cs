@@ -80,7 +80,7 @@ namespace Dalsavan.Desktop.Views.Library
                 var checkBox = new CheckBox();
                 checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
                 // With the default binding mode, CheckBox.IsChecked is two-way, so toggling writes
-                // back to OpeningInControl.
+                // back to IsSelected.
                 checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
                 checkBox.FontSize = 10;
                 return checkBox;
