@@ -95,7 +95,7 @@ public sealed partial class FeaturedSlideViewModel : ObservableObject
             // details" to match.
             var cmd = cta is not null
                 ? new AsyncRelayCommand(() => externalLinks.OpenAsync(cta))
-                : (IRelayCommand)localGame.OpenCommand;
+                : localGame.OpenCommand;
 
             // A campaign tied to a library game is shown as a game slide. Campaign text and
             // artwork override the card's values, while brushes, stores, labels and install state
