@@ -10,8 +10,8 @@ using Dalsavan.Domain.Catalog;
 namespace Dalsavan.Desktop.ViewModels.GameDetails;
 
 /// <summary>
-/// One store offer as the page's offer card (GameDetailsView XamlClosure_5.Build_22) shows it. Its
-/// action opens the store link that IStoreLinkResolver builds for the offer.
+/// One store offer as the page's offer card (GameDetailsView CodeTemplates.BuildOfferCard) shows
+/// it. Its action opens the store link that IStoreLinkResolver builds for the offer.
 /// </summary>
 public sealed class OfferViewModel
 {

@@ -7,8 +7,9 @@ using Dalsavan.Domain.Catalog;
 namespace Dalsavan.Desktop.ViewModels.GameDetails;
 
 /// <summary>
-/// One store that owns the game, as the header's store card (GameDetailsView XamlClosure_5.Build_16)
-/// shows it: the store's colour and short mark, its name, where the game is and its state.
+/// One store that owns the game, as the header's store card (GameDetailsView
+/// CodeTemplates.BuildOwnershipCard) shows it: the store's colour and short mark, its name, where
+/// the game is and its state.
 /// </summary>
 public sealed class OwnershipViewModel
 {

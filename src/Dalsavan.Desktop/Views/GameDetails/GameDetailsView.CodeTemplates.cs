@@ -10,14 +10,14 @@ namespace Dalsavan.Desktop.Views.GameDetails
 {
     public partial class GameDetailsView : UserControl
     {
-        private partial class XamlClosure_5
+        private partial class CodeTemplates
         {
             /// <summary>
             /// Builds one card whose bindings resolve against the inherited DataContext:
             /// AccentBrushSoft, AccentShort, TitleMark, MainNavigationSource and LevelLabel. A
             /// missing property leaves that part blank rather than failing the build.
             /// </summary>
-            public static object Build_16(IServiceProvider serviceProvider)
+            public static object BuildOwnershipCard(IServiceProvider serviceProvider)
             {
                 var card = new Border
                 {
@@ -107,10 +107,10 @@ namespace Dalsavan.Desktop.Views.GameDetails
             }
 
             /// <summary>
-            /// Build_17 and Build_18 build identical horizontal panels; changing one leaves the
-            /// other's lists unchanged.
+            /// BuildOwnershipPanel and BuildWebsitePanel build identical horizontal panels; changing
+            /// one leaves the other's lists unchanged.
             /// </summary>
-            public static object Build_17(IServiceProvider serviceProvider)
+            public static object BuildOwnershipPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Template priority lets a local value or style setter on the same panel still
@@ -120,14 +120,14 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 return panel;
             }
 
-            public static object Build_18(IServiceProvider serviceProvider)
+            public static object BuildWebsitePanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object Build_19(IServiceProvider serviceProvider)
+            public static object BuildPriceHistoryPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // At Template priority this spacing of 6 yields to any local value or style setter
@@ -142,7 +142,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
             /// DataContext (a PriceHistoryPointViewModel). The left caption keeps the default
             /// column 0.
             /// </summary>
-            public static object Build_20(IServiceProvider serviceProvider)
+            public static object BuildPriceHistoryRow(IServiceProvider serviceProvider)
             {
                 var grid = new Grid
                 {
@@ -186,7 +186,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 return grid;
             }
 
-            public static object Build_21(IServiceProvider serviceProvider)
+            public static object BuildSpacedPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Same rule as the 6-unit panel: a local value or style setter on the panel

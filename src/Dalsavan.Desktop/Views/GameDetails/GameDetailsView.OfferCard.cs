@@ -14,9 +14,9 @@ namespace Dalsavan.Desktop.Views.GameDetails
     /// </summary>
     public partial class GameDetailsView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_5
+        private partial class CodeTemplates
         {
-            public static object Build_22(global::System.IServiceProvider param)
+            public static object BuildOfferCard(global::System.IServiceProvider param)
             {
                 // Builds the card tree in code. Every Binding path resolves against the
                 // DataContext this card inherits. The brush constants are packed ARGB values.

@@ -12,14 +12,14 @@ public partial class GameDetailsView : UserControl
     /// </summary>
     private void UseCodeTemplates()
     {
-        OwnershipList.ItemTemplate = ItemTemplate(XamlClosure_5.Build_16);
-        OwnershipList.ItemsPanel = ItemsPanel(XamlClosure_5.Build_17);
+        OwnershipList.ItemTemplate = ItemTemplate(CodeTemplates.BuildOwnershipCard);
+        OwnershipList.ItemsPanel = ItemsPanel(CodeTemplates.BuildOwnershipPanel);
         ScreenshotList.ItemTemplate = CreateGalleryItemTemplate();
         ScreenshotList.ItemsPanel = CreateHorizontalItemsPanel();
         TrailerList.ItemTemplate = CreateTrailerItemTemplate();
         TrailerList.ItemsPanel = CreateHorizontalItemsPanel();
         WebsiteList.ItemTemplate = LinkButtonTemplate;
-        WebsiteList.ItemsPanel = ItemsPanel(XamlClosure_5.Build_18);
+        WebsiteList.ItemsPanel = ItemsPanel(CodeTemplates.BuildWebsitePanel);
         LanguageList.ItemTemplate = LabeledRowTemplate;
         LanguageList.ItemsPanel = VerticalItemsPanel;
         AgeRatingList.ItemTemplate = CardTemplate;
@@ -29,10 +29,10 @@ public partial class GameDetailsView : UserControl
         AdditionalContentList.ItemsPanel = SecondCardItemsPanel;
         SimilarGamesList.ItemTemplate = CreateRelatedGameTemplate();
         SimilarGamesList.ItemsPanel = CardItemsPanel;
-        OfferList.ItemTemplate = ItemTemplate(XamlClosure_5.Build_22);
+        OfferList.ItemTemplate = ItemTemplate(CodeTemplates.BuildOfferCard);
         OfferList.ItemsPanel = CreateStackedItemsPanel();
-        PriceHistoryList.ItemTemplate = ItemTemplate(XamlClosure_5.Build_20);
-        PriceHistoryList.ItemsPanel = ItemsPanel(XamlClosure_5.Build_19);
+        PriceHistoryList.ItemTemplate = ItemTemplate(CodeTemplates.BuildPriceHistoryRow);
+        PriceHistoryList.ItemsPanel = ItemsPanel(CodeTemplates.BuildPriceHistoryPanel);
         DataContextChanged += (_, _) =>
         {
             if (DataContext is GameDetailsViewModel viewModel)
