@@ -12,11 +12,11 @@ namespace Dalsavan.Desktop.Views.GameDetails
     /// <summary>
     /// XAML view for displaying detailed game information.
     /// </summary>
-    public partial class GameDetailsView : global::Avalonia.Controls.UserControl
+    public partial class GameDetailsView : UserControl
     {
         private partial class CodeTemplates
         {
-            public static object BuildOfferCard(global::System.IServiceProvider param)
+            public static object BuildOfferCard(IServiceProvider serviceProvider)
             {
                 // Builds the card tree in code. Every Binding path resolves against the
                 // DataContext this card inherits. The brush constants are packed ARGB values.
@@ -106,8 +106,8 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 var historicalLowText = new TextBlock();
                 historicalLowBadge.Child = historicalLowText;
                 // Goes through SetText because ProvideValue may yield either a binding or a plain
-                // value. param is the service provider passed on to it.
-                SetText(historicalLowText, new TrExtension("Common.HistoricalLow").ProvideValue(param));
+                // value. The service provider is passed on to it.
+                SetText(historicalLowText, new TrExtension("Common.HistoricalLow").ProvideValue(serviceProvider));
                 historicalLowText.FontSize = 7;
                 historicalLowText.Foreground = new ImmutableSolidColorBrush(4294298498);
 
@@ -121,7 +121,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
 
                 var ownedText = new TextBlock();
                 ownedBadge.Child = ownedText;
-                SetText(ownedText, new TrExtension("Common.Owned").ProvideValue(param));
+                SetText(ownedText, new TrExtension("Common.Owned").ProvideValue(serviceProvider));
                 ownedText.FontSize = 8;
                 ownedText.Foreground = new ImmutableSolidColorBrush(4287427019);
 
