@@ -357,5 +357,5 @@ public partial class GameDetailsViewModel : ViewModelBase
     private bool _hasHistoryTarget = true;
 
     [ObservableProperty]
-    private string _EpicInstallButtonText = L.Get("Game.EpicInstall");
+    private string _epicInstallButtonText = L.Get("Game.EpicInstall");
 }
