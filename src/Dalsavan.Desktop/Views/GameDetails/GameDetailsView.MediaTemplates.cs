@@ -27,7 +27,7 @@ public partial class GameDetailsView
                 Margin = new(0, 0, 10, 10),
                 Padding = new(0),
                 BorderThickness = new(0),
-                Background = new SolidColorBrush(Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF)),
+                Background = new SolidColorBrush(Colors.Transparent),
                 Cursor = new Cursor(StandardCursorType.Hand),
                 Content = new Border
                 {
@@ -71,7 +71,7 @@ public partial class GameDetailsView
                 Margin = new(0, 0, 12, 2),
                 Padding = new(0),
                 BorderThickness = new(0),
-                Background = new SolidColorBrush(Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF)),
+                Background = new SolidColorBrush(Colors.Transparent),
                 Cursor = new Cursor(StandardCursorType.Hand),
                 Content = new StackPanel
                 {
