@@ -18,22 +18,22 @@ public sealed class OwnershipViewModel
         var L = LocalizationService.Instance;
         var provider = providers.GetValueOrDefault(ownership.ProviderId);
         Ownership = ownership;
-        TitleMark = provider?.Name ?? ProviderVisuals.FriendlyName(ownership.ProviderId);
-        AccentShort = ProviderVisuals.ShortName(ownership.ProviderId, TitleMark);
-        AccentBrushSoft = DisplayFormat.Brush(provider?.AccentColor, "#7C5CFF");
+        StoreName = provider?.Name ?? ProviderVisuals.FriendlyName(ownership.ProviderId);
+        StoreShortName = ProviderVisuals.ShortName(ownership.ProviderId, StoreName);
+        StoreBrush = DisplayFormat.Brush(provider?.AccentColor, "#7C5CFF");
         // Where the game is: its folder once installed, else the store account holding it.
-        MainNavigationSource = ownership.IsInstalled && !string.IsNullOrWhiteSpace(ownership.InstallPath)
+        LocationLabel = ownership.IsInstalled && !string.IsNullOrWhiteSpace(ownership.InstallPath)
             ? ownership.InstallPath
             : provider?.AccountName ?? string.Empty;
-        LevelLabel = ownership.IsDemo
+        StateLabel = ownership.IsDemo
             ? L.Get("Game.Demo")
             : ownership.IsInstalled ? L.Get("Badge.Installed") : L.Get("Filter.InLibrary");
     }
 
     public GameOwnership Ownership { get; }
-    public IBrush AccentBrushSoft { get; }
-    public string AccentShort { get; }
-    public string TitleMark { get; }
-    public string MainNavigationSource { get; }
-    public string LevelLabel { get; }
+    public IBrush StoreBrush { get; }
+    public string StoreShortName { get; }
+    public string StoreName { get; }
+    public string LocationLabel { get; }
+    public string StateLabel { get; }
 }

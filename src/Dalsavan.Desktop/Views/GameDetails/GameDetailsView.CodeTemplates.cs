@@ -14,7 +14,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
         {
             /// <summary>
             /// Builds one card whose bindings resolve against the inherited DataContext:
-            /// AccentBrushSoft, AccentShort, TitleMark, MainNavigationSource and LevelLabel. A
+            /// StoreBrush, StoreShortName, StoreName, LocationLabel and StateLabel. A
             /// missing property leaves that part blank rather than failing the build.
             /// </summary>
             public static object BuildOwnershipCard(IServiceProvider serviceProvider)
@@ -44,7 +44,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     Height = 30,
                     CornerRadius = new CornerRadius(9)
                 };
-                accentBadge.Bind(Border.BackgroundProperty, new Binding("AccentBrushSoft"));
+                accentBadge.Bind(Border.BackgroundProperty, new Binding("StoreBrush"));
 
                 var accentText = new TextBlock
                 {
@@ -56,7 +56,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 };
                 // The 8-point bold text has to fit inside the 30×30 badge, so it suits only a few
                 // characters.
-                accentText.Bind(TextBlock.TextProperty, new Binding("AccentShort"));
+                accentText.Bind(TextBlock.TextProperty, new Binding("StoreShortName"));
                 accentBadge.Child = accentText;
                 grid.Children.Add(accentBadge);
 
@@ -75,7 +75,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     FontSize = 12,
                     FontWeight = FontWeight.SemiBold
                 };
-                titleText.Bind(TextBlock.TextProperty, new Binding("TitleMark"));
+                titleText.Bind(TextBlock.TextProperty, new Binding("StoreName"));
                 textPanel.Children.Add(titleText);
 
                 var sourceText = new TextBlock
@@ -83,7 +83,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     FontSize = 10
                 };
                 sourceText.Classes.Add("caption");
-                sourceText.Bind(TextBlock.TextProperty, new Binding("MainNavigationSource"));
+                sourceText.Bind(TextBlock.TextProperty, new Binding("LocationLabel"));
                 textPanel.Children.Add(sourceText);
 
                 var levelChip = new Border
@@ -100,7 +100,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     FontSize = 10,
                     Foreground = new ImmutableSolidColorBrush(0xFFAEB8CB)
                 };
-                levelText.Bind(TextBlock.TextProperty, new Binding("LevelLabel"));
+                levelText.Bind(TextBlock.TextProperty, new Binding("StateLabel"));
                 levelChip.Child = levelText;
 
                 return card;
