@@ -1,7 +1,5 @@
-using Dalsavan.Domain;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.Logging;
 
 namespace Dalsavan.Desktop.ViewModels.GameDetails;
 

@@ -2,21 +2,10 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Avalonia.Threading;
 using Dalsavan.Desktop.Controls;
-using Dalsavan.Desktop.Services;
-using Dalsavan.Desktop.ViewModels;
-using System.Threading.Channels;
-using System.Net.Http;
-using System.Net.Sockets;
-using QRCoder;
 
 namespace Dalsavan.Desktop.Views.GameDetails;
 
