@@ -10,14 +10,14 @@ namespace Dalsavan.Desktop.Views.GameDetails
 {
     public partial class GameDetailsView : UserControl
     {
-        private partial class XamlClosure_5
+        private partial class CodeTemplates
         {
             /// <summary>
             /// Builds one card whose bindings resolve against the inherited DataContext:
-            /// AccentBrushSoft, AccentShort, TitleMark, MainNavigationSource and LevelLabel. A
+            /// StoreBrush, StoreShortName, StoreName, LocationLabel and StateLabel. A
             /// missing property leaves that part blank rather than failing the build.
             /// </summary>
-            public static object Build_16(IServiceProvider serviceProvider)
+            public static object BuildOwnershipCard(IServiceProvider serviceProvider)
             {
                 var card = new Border
                 {
@@ -44,7 +44,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     Height = 30,
                     CornerRadius = new CornerRadius(9)
                 };
-                accentBadge.Bind(Border.BackgroundProperty, new Binding("AccentBrushSoft"));
+                accentBadge.Bind(Border.BackgroundProperty, new Binding("StoreBrush"));
 
                 var accentText = new TextBlock
                 {
@@ -56,7 +56,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 };
                 // The 8-point bold text has to fit inside the 30×30 badge, so it suits only a few
                 // characters.
-                accentText.Bind(TextBlock.TextProperty, new Binding("AccentShort"));
+                accentText.Bind(TextBlock.TextProperty, new Binding("StoreShortName"));
                 accentBadge.Child = accentText;
                 grid.Children.Add(accentBadge);
 
@@ -75,7 +75,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     FontSize = 12,
                     FontWeight = FontWeight.SemiBold
                 };
-                titleText.Bind(TextBlock.TextProperty, new Binding("TitleMark"));
+                titleText.Bind(TextBlock.TextProperty, new Binding("StoreName"));
                 textPanel.Children.Add(titleText);
 
                 var sourceText = new TextBlock
@@ -83,7 +83,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     FontSize = 10
                 };
                 sourceText.Classes.Add("caption");
-                sourceText.Bind(TextBlock.TextProperty, new Binding("MainNavigationSource"));
+                sourceText.Bind(TextBlock.TextProperty, new Binding("LocationLabel"));
                 textPanel.Children.Add(sourceText);
 
                 var levelChip = new Border
@@ -100,17 +100,17 @@ namespace Dalsavan.Desktop.Views.GameDetails
                     FontSize = 10,
                     Foreground = new ImmutableSolidColorBrush(0xFFAEB8CB)
                 };
-                levelText.Bind(TextBlock.TextProperty, new Binding("LevelLabel"));
+                levelText.Bind(TextBlock.TextProperty, new Binding("StateLabel"));
                 levelChip.Child = levelText;
 
                 return card;
             }
 
             /// <summary>
-            /// Build_17 and Build_18 build identical horizontal panels; changing one leaves the
-            /// other's lists unchanged.
+            /// BuildOwnershipPanel and BuildWebsitePanel build identical horizontal panels; changing
+            /// one leaves the other's lists unchanged.
             /// </summary>
-            public static object Build_17(IServiceProvider serviceProvider)
+            public static object BuildOwnershipPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Template priority lets a local value or style setter on the same panel still
@@ -120,14 +120,14 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 return panel;
             }
 
-            public static object Build_18(IServiceProvider serviceProvider)
+            public static object BuildWebsitePanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object Build_19(IServiceProvider serviceProvider)
+            public static object BuildPriceHistoryPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // At Template priority this spacing of 6 yields to any local value or style setter
@@ -142,7 +142,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
             /// DataContext (a PriceHistoryPointViewModel). The left caption keeps the default
             /// column 0.
             /// </summary>
-            public static object Build_20(IServiceProvider serviceProvider)
+            public static object BuildPriceHistoryRow(IServiceProvider serviceProvider)
             {
                 var grid = new Grid
                 {
@@ -186,7 +186,7 @@ namespace Dalsavan.Desktop.Views.GameDetails
                 return grid;
             }
 
-            public static object Build_21(IServiceProvider serviceProvider)
+            public static object BuildSpacedPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Same rule as the 6-unit panel: a local value or style setter on the panel
