@@ -3,11 +3,11 @@ using Dalsavan.Application.Affiliates;
 namespace Dalsavan.Infrastructure.Affiliates;
 
 /// <summary>
-/// 把廠商官網標準連結(canonical URL)依推廣商聯盟設定改寫成帶推廣碼的連結。
+/// Rewrites a store's canonical URL into a link carrying the affiliate code, by the affiliate program's settings.
 /// </summary>
 internal static class AffiliateLinkBuilder
 {
-    /// <summary>把標準 URL 改寫成 program 要求的推廣連結;program 為 null 或設定不足時原樣回傳。</summary>
+    /// <summary>Rewrites the canonical URL into the link the program asks for; returns it unchanged when the program is null or incomplete.</summary>
     public static string Apply(string canonicalUrl, AffiliateProgram? program)
     {
         if (string.IsNullOrWhiteSpace(canonicalUrl) || program is null)
@@ -23,12 +23,12 @@ internal static class AffiliateLinkBuilder
             return canonicalUrl;
         }
 
-        // ----- 完整 URL 範本:{url} 換成 Uri.EscapeDataString(canonicalUrl) -----
+        // ----- Whole-URL template: {url} becomes Uri.EscapeDataString(canonicalUrl) -----
         if (string.Equals(program.Mode, "template", StringComparison.OrdinalIgnoreCase))
         {
             if (string.IsNullOrWhiteSpace(program.UrlTemplate) || !program.UrlTemplate.Contains("{url}", StringComparison.Ordinal))
             {
-                return canonicalUrl; // 設定不足(沒有 {url} 佔位):當作關閉,避免吐出壞連結
+                return canonicalUrl; // Incomplete settings (no {url} slot): treated as off, so no broken link goes out
             }
 
             // The whole link is percent-escaped, so its own query and slashes stay inside one
@@ -42,10 +42,10 @@ internal static class AffiliateLinkBuilder
                 : canonicalUrl;
         }
 
-        // ----- 維持標準 URL,追加 / 覆寫 推廣碼參數 -----
+        // ----- Keep the canonical URL, add or overwrite the affiliate code parameter -----
         if (string.IsNullOrWhiteSpace(program.ParameterName) || string.IsNullOrWhiteSpace(program.ParameterValue))
         {
-            return canonicalUrl; // 設定不足:當作關閉
+            return canonicalUrl; // Incomplete settings: treated as off
         }
 
         var query = uri.Query.TrimStart('?');

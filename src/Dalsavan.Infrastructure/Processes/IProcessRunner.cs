@@ -34,7 +34,7 @@ public interface IProcessRunner
         IReadOnlyDictionary<string, string>? environment = null);
 
     /// <summary>
-    /// 另開互動式終端機執行指定程式。
+    /// Runs the given program in a new interactive terminal.
     /// </summary>
     Task<bool> StartInTerminalAsync(
         string executable,

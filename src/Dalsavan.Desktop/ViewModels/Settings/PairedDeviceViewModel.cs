@@ -1,7 +1,7 @@
 namespace Dalsavan.Desktop.ViewModels.Settings;
 
 /// <summary>
-/// 「已配对设备」摘要（名称 / 详情 / 是否当前 / 角标）。
+/// Summary of a paired device (name / detail / whether it is this one / badge).
 /// </summary>
 public sealed record PairedDeviceViewModel(
     string Name,
